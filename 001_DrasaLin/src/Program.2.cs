@@ -310,8 +310,8 @@ internal sealed class VoiceUpdateDownloader : IDisposable
             var buffer = new byte[128 * 1024];
             try
             {
-                await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-                await using (var destination = new FileStream(
+                using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+                using (var destination = new FileStream(
                     temporaryPath,
                     FileMode.CreateNew,
                     FileAccess.Write,
@@ -569,6 +569,7 @@ internal enum HudButtonTone
     Success = 2,
     Warning = 3,
     Danger = 4,
+    Secondary = 5,
 }
 
 internal enum TransmitCancellationReason
@@ -584,10 +585,3 @@ internal enum TransmitCancellationReason
     ServerMute = 8,
 }
 
-internal enum VoiceReleaseStage
-{
-    Alpha = 0,
-    Beta = 1,
-    ReleaseCandidate = 2,
-    Stable = 3,
-}

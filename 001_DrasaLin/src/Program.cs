@@ -65,6 +65,10 @@ internal static class Program
             {
                 return PrivateVoiceSessionSelfTest.RunAsync().GetAwaiter().GetResult();
             }
+            if (arguments.Contains("--tray-runtime-qualification", StringComparer.OrdinalIgnoreCase))
+            {
+                return PrivateVoiceTrayQualification.Run();
+            }
             if (arguments.Contains(
                     "--ui-construction-self-test",
                     StringComparer.OrdinalIgnoreCase))

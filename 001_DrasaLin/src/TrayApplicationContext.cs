@@ -296,7 +296,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         controlWindow.UpdateUpdateState(updateSnapshot);
         try
         {
-            updateSnapshot = await updateChecker.CheckAsync();
+            updateSnapshot = await updateChecker.CheckAsync(CancellationToken.None);
             ClientLog.Write("update_check_completed", "availability=" + updateSnapshot.Availability);
         }
         finally
@@ -372,7 +372,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         });
         try
         {
-            var installerPath = await updateDownloader.DownloadAndVerifyAsync(availableUpdate, progress);
+            var installerPath = await updateDownloader.DownloadAndVerifyAsync(availableUpdate, progress, CancellationToken.None);
             ClientLog.Write("update_installer_verified", "version=" + availableUpdate.LatestVersion);
             // The installer is checked before voice is disconnected, so a failed download leaves
             // the session untouched.

@@ -1,5 +1,16 @@
 namespace DrasaLin;
 
+internal enum VoiceUpdateAvailability
+{
+    NotChecked,
+    Checking,
+    UpToDate,
+    Available,
+    Required,
+    Unavailable,
+    Downloading
+}
+
 internal sealed record VoiceUpdateSnapshot(VoiceUpdateAvailability Availability, string DisplayText, string? LatestVersion, string? InstallerFilename, string? InstallerSha256, Uri? InstallerUri, Uri? DownloadPage)
 {
     public static VoiceUpdateSnapshot NotChecked { get; } = new(VoiceUpdateAvailability.NotChecked, "UPDATE STATUS: NOT CHECKED", null, null, null, null, null);

@@ -74,6 +74,26 @@ internal sealed class LiveMicrophoneCapture : IAsyncDisposable
 
     public bool TryReadFrame(out short[] frame) => frames.Reader.TryRead(out frame!);
 
+    /// <summary>
+    /// Waits for the next 20 ms frame.
+    /// </summary>
+    public Task<short[]> ReadFrameAsync(CancellationToken cancellationToken) => frames.Reader.ReadAsync(cancellationToken).AsTask();
+
+    /// <summary>
+    /// Drops and zeroes every queued frame and the partly filled one, so nothing captured before
+    /// this call is read after it.
+    /// </summary>
+    public void ClearPendingFrames()
+    {
+        lock (sync)
+        {
+            while (frames.Reader.TryRead(out var frame))
+                Array.Clear(frame);
+            partialCount = 0;
+            Array.Clear(partial);
+        }
+    }
+
     public async Task StopAsync()
     {
         if (!started || stoppedRequested)

@@ -24,7 +24,7 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
     private const int FrameBytes = 3840;
     private const int FrameIntervalMilliseconds = 20;
     private readonly object captureSync = new();
-    private AlphaMicrophoneCapture? activeMicrophone;
+    private LiveMicrophoneCapture? activeMicrophone;
     /// <summary>
     /// The release tail starts at 1000 ms, and the constructor replaces it with the configured
     /// value.
@@ -154,7 +154,7 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
     public void NotifyAuthorityIneligible() =>
         CancelTransmit(TransmitCancellationReason.AuthorityIneligible);
 
-    private void SetActiveMicrophone(AlphaMicrophoneCapture microphone)
+    private void SetActiveMicrophone(LiveMicrophoneCapture microphone)
     {
         lock (captureSync)
         {
@@ -166,7 +166,7 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
     /// Clears the slot only if it still holds this capture, so a session that is shutting down
     /// cannot clear a newer session's microphone.
     /// </summary>
-    private void ClearActiveMicrophone(AlphaMicrophoneCapture microphone)
+    private void ClearActiveMicrophone(LiveMicrophoneCapture microphone)
     {
         lock (captureSync)
         {
@@ -507,7 +507,7 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
         // as a failure.
         if (string.IsNullOrWhiteSpace(preferredMicrophone))
             throw new InvalidOperationException("No microphone is selected.");
-        await using var microphone = new AlphaMicrophoneCapture(preferredMicrophone);
+        await using var microphone = new LiveMicrophoneCapture(preferredMicrophone);
         SetActiveMicrophone(microphone);
         var playbackFormat = new WaveFormat(48000, 16, 2);
         // Playback buffer of 2 seconds. Overflow drops audio rather than throwing, and ReadFully
@@ -629,7 +629,7 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
         return safe.Length == 0 ? "unknown" : safe;
     }
     private async Task SendLoopAsync(PrivateVoiceUdpDatagramTransport transport,
-        AlphaMicrophoneCapture microphone,
+        LiveMicrophoneCapture microphone,
         bool idleMediaSuppressionEnabled,
         int idleKeepaliveIntervalMilliseconds,
         CancellationToken cancellationToken)

@@ -1,0 +1,72 @@
+using System.Diagnostics;
+
+namespace DrasaLin.Tests;
+
+/// <summary>
+/// Starts the built client as a user does, "mono DrasaLin.exe SWITCH", with its own home folder
+/// so that settings, credentials, keys and the registry stay apart from every other run.
+/// </summary>
+internal sealed class ClientProcess
+{
+    public static string RepositoryRoot { get; } = FindRoot();
+    public static string ClientDirectory => Path.Combine(RepositoryRoot, "001_DrasaLin", "bin", "Debug", "net48");
+
+    public ClientProcess()
+    {
+        Home = Path.Combine(Path.GetTempPath(), "drasalin-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Home);
+        Environment["HOME"] = Home;
+        Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
+        Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+    }
+
+    public string Home { get; }
+    public string DataDirectory => Path.Combine(Environment["XDG_DATA_HOME"], "DrasaLin");
+    public Dictionary<string, string> Environment { get; } = new();
+
+    public (int ExitCode, string Output) Run(string arguments, string? standardInput = null, int timeoutSeconds = 120)
+    {
+        using Process process = Start(arguments, standardInput);
+        Task<string> output = process.StandardOutput.ReadToEndAsync();
+        Task<string> errors = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(timeoutSeconds * 1000))
+        {
+            process.Kill();
+            throw new TimeoutException("DrasaLin.exe " + arguments + " did not exit.");
+        }
+        process.WaitForExit();
+        return (process.ExitCode, output.Result + errors.Result);
+    }
+
+    public Process Start(string arguments, string? standardInput = null)
+    {
+        ProcessStartInfo start = new("mono", "DrasaLin.exe " + arguments)
+        {
+            WorkingDirectory = ClientDirectory,
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        foreach (KeyValuePair<string, string> variable in Environment)
+            start.EnvironmentVariables[variable.Key] = variable.Value;
+        Process process = Process.Start(start)!;
+        process.StandardInput.Write(standardInput ?? string.Empty);
+        process.StandardInput.Close();
+        return process;
+    }
+
+    public static void AssertPassed((int ExitCode, string Output) result, string passLine)
+    {
+        Assert.True(result.ExitCode == 0, result.Output);
+        Assert.Contains(passLine + "=PASS", result.Output);
+    }
+
+    private static string FindRoot()
+    {
+        string? directory = AppContext.BaseDirectory;
+        while (directory is not null && !Directory.Exists(Path.Combine(directory, "001_DrasaLin")))
+            directory = Path.GetDirectoryName(directory);
+        return directory ?? throw new InvalidOperationException("The repository root was not found.");
+    }
+}
