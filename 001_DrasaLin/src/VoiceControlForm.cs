@@ -232,6 +232,13 @@ internal sealed class VoiceControlForm : Form
     /// </summary>
     public void UpdateState(string status, bool transmitting, bool enrolled, bool connected)
     {
+        // The tray menu and the hotkeys change these settings too, so the toggles follow them.
+        ClientSettings settings = getSettings();
+        refreshing = true;
+        muteToggle.Checked = settings.Muted;
+        deafenToggle.Checked = settings.Deafened;
+        autoConnectToggle.Checked = settings.AutoConnect;
+        refreshing = false;
         statusLabel.Text = transmitting ? status + "  ● TRANSMITTING" : status;
         statusLabel.ForeColor = transmitting ? palette.Accent : palette.PrimaryText;
         SetButtonState(signInButton, enrolled ? "SIGNED IN" : "SIGN IN", !enrolled && !connected, enrolled ? HudButtonTone.Success : HudButtonTone.Accent);

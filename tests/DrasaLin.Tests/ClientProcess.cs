@@ -18,10 +18,14 @@ internal sealed class ClientProcess
         Environment["HOME"] = Home;
         Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        // The single-instance lock file lives in the temporary folder, so each run gets its own.
+        Environment["TMPDIR"] = Path.Combine(Home, "tmp");
+        Directory.CreateDirectory(Environment["TMPDIR"]);
     }
 
     public string Home { get; }
     public string DataDirectory => Path.Combine(Environment["XDG_DATA_HOME"], "DrasaLin");
+    public string Log => File.Exists(Path.Combine(DataDirectory, "client.log")) ? File.ReadAllText(Path.Combine(DataDirectory, "client.log")) : string.Empty;
     public Dictionary<string, string> Environment { get; } = new();
 
     public (int ExitCode, string Output) Run(string arguments, string? standardInput = null, int timeoutSeconds = 120)

@@ -1,0 +1,49 @@
+using Microsoft.Win32;
+
+namespace DrasaLin.Tests;
+
+/// <summary>
+/// The tray client itself, under the test run's Xvfb display.
+/// </summary>
+public class TrayClientTests
+{
+    [Fact]
+    public void SmokeRunStartsTheTrayAndExitsCleanly()
+    {
+        ClientProcess client = new();
+        (int exitCode, string output) = client.Run("--tray-smoke-test", timeoutSeconds: 60);
+        Assert.True(exitCode == 0, output);
+        Assert.Contains("client_started", client.Log);
+        Assert.Contains("client_stopped", client.Log);
+    }
+
+    [Fact]
+    public void SecondCopyExitsWithTwoWhileOneRuns()
+    {
+        ClientProcess client = new();
+        using System.Diagnostics.Process first = client.Start("--background");
+        try
+        {
+            for (int wait = 0; wait < 300 && !client.Log.Contains("client_started"); wait++)
+                Thread.Sleep(100);
+            Assert.Contains("client_started", client.Log);
+            Assert.Equal(2, client.Run("--background", timeoutSeconds: 60).ExitCode);
+            Assert.Contains("duplicate_instance_blocked", client.Log);
+        }
+        finally
+        {
+            first.Kill();
+        }
+    }
+
+    [Fact]
+    public void StartWithWindowsWritesTheRunValue()
+    {
+        StartupRegistration.SetEnabled(true);
+        Assert.True(StartupRegistration.IsEnabled());
+        using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            Assert.EndsWith("\" --background", key?.GetValue("DrasaLin") as string);
+        StartupRegistration.SetEnabled(false);
+        Assert.False(StartupRegistration.IsEnabled());
+    }
+}
