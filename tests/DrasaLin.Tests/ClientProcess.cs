@@ -28,6 +28,25 @@ internal sealed class ClientProcess
     public string Log => File.Exists(Path.Combine(DataDirectory, "client.log")) ? File.ReadAllText(Path.Combine(DataDirectory, "client.log")) : string.Empty;
     public Dictionary<string, string> Environment { get; } = new();
 
+    /// <summary>
+    /// Gives the client a device folder with a spoken microphone, one playback device and that
+    /// microphone chosen in its settings; returns the playback device's file.
+    /// </summary>
+    public string UseSpeechDevices()
+    {
+        string devices = Path.Combine(Home, "devices");
+        Directory.CreateDirectory(Path.Combine(devices, "capture"));
+        Directory.CreateDirectory(Path.Combine(devices, "playback"));
+        using (Process speech = Process.Start("espeak-ng", "-w \"" + Path.Combine(devices, "capture", "Speech Microphone.wav") + "\" \"One two three, this is the test microphone speaking.\""))
+            speech.WaitForExit();
+        string playback = Path.Combine(devices, "playback", "Speakers.wav");
+        File.WriteAllBytes(playback, []);
+        Environment["DRASALIN_AUDIO_DEVICES"] = devices;
+        Directory.CreateDirectory(DataDirectory);
+        File.WriteAllText(Path.Combine(DataDirectory, "settings.json"), "{\"schemaVersion\":9,\"preferredMicrophone\":\"Speech Microphone\"}");
+        return playback;
+    }
+
     public (int ExitCode, string Output) Run(string arguments, string? standardInput = null, int timeoutSeconds = 120)
     {
         using Process process = Start(arguments, standardInput);
