@@ -186,9 +186,9 @@ internal sealed class VoiceControlForm : Form
         meterTimer = new System.Windows.Forms.Timer { Interval = 100 };
         meterTimer.Tick += (_, _) => RefreshDiagnostics();
         meterTimer.Start();
+        RefreshFromSettings();
         UpdateState("Offline", false, false, false);
         UpdateUpdateState(VoiceUpdateSnapshot.NotChecked);
-        RefreshFromSettings();
     }
 
     /// <summary>
@@ -232,13 +232,18 @@ internal sealed class VoiceControlForm : Form
     /// </summary>
     public void UpdateState(string status, bool transmitting, bool enrolled, bool connected)
     {
-        // The tray menu and the hotkeys change these settings too, so the toggles follow them.
+        // The tray menu and the hotkeys change these settings too, so the controls follow them
+        // without the device lists being rebuilt.
         ClientSettings settings = getSettings();
         refreshing = true;
         muteToggle.Checked = settings.Muted;
         deafenToggle.Checked = settings.Deafened;
         autoConnectToggle.Checked = settings.AutoConnect;
+        volumeSlider.Value = settings.PlaybackVolumePercent;
+        microphoneBox.SelectedIndex = microphoneBox.Items.IndexOf(settings.PreferredMicrophone);
+        playbackBox.SelectedIndex = Math.Max(0, playbackBox.Items.IndexOf(settings.PreferredPlaybackDevice));
         refreshing = false;
+        ShowSettingTexts(settings);
         statusLabel.Text = transmitting ? status + "  ● TRANSMITTING" : status;
         statusLabel.ForeColor = transmitting ? palette.Accent : palette.PrimaryText;
         SetButtonState(signInButton, enrolled ? "SIGNED IN" : "SIGN IN", !enrolled && !connected, enrolled ? HudButtonTone.Success : HudButtonTone.Accent);
