@@ -12,4 +12,5 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${need[@]}"
 fi
 dotnet build 001_DrasaLin/DrasaLin.csproj
+dotnet build 002_DrasaLinSetup/DrasaLinSetup.csproj
 xvfb-run -a -s "-screen 0 1280x900x24" dotnet test tests/DrasaLin.Tests/DrasaLin.Tests.csproj

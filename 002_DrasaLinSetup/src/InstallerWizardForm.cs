@@ -613,7 +613,7 @@ internal sealed class InstallerWizardForm : Form
     /// "Activating release" gives 5, and any unmatched or empty stage gives 1. A stage naming both
     /// "payload" and "settings" gives 3, because the payload group is tested first.
     /// </summary>
-    private static int DetermineFailureExitCode(string stage)
+    internal static int DetermineFailureExitCode(string stage)
     {
         if (stage.Contains("payload", StringComparison.OrdinalIgnoreCase)
             || stage.Contains("Extracting", StringComparison.OrdinalIgnoreCase)
