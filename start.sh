@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Starts the DrasaLin client (or, with "setup" as the first argument, the setup) with the
-# stand-ins of stubs/: run it as "./start.sh [SWITCH...]".
+# Starts the DrasaLin client with the stand-ins of stubs/: "./start.sh [SWITCH...]"; or the setup:
+# "./start.sh setup [/quiet]".
 #   - No display: a virtual one (Xvfb, :99 unless DISPLAY_NUMBER says otherwise) with trayer as
 #     the notification area.
 #   - stubs/bin first on PATH (browser, Explorer and Notepad stand-ins).
@@ -32,4 +32,9 @@ if [ -z "${DISPLAY:-}" ]; then
   fi
 fi
 cd "$root/stubs/System32"
+if [ "${1:-}" = "setup" ]; then
+  shift
+  [ -f "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" ] || dotnet build "$root/002_DrasaLinSetup/DrasaLinSetup.csproj" >/dev/null
+  exec mono "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" "$@"
+fi
 exec mono "$root/001_DrasaLin/bin/Debug/net48/DrasaLin.exe" "$@"
