@@ -8,6 +8,8 @@
 #     microphone and one playback device.
 #   - DRASALIN_FOREGROUND_PID_FILE: the file holding the foreground window's process id.
 #   - The client runs from stubs/System32, where it finds WindowsPowerShell/v1.0/powershell.exe.
+#   - The voice service stand-in (stubs/VoiceService) runs or is started, data in
+#     VOICE_STANDIN_DATA (default /tmp/drasalin-voice-standin); https_proxy points at it.
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
 [ -f "$root/001_DrasaLin/bin/Debug/net48/DrasaLin.exe" ] || dotnet build "$root/001_DrasaLin/DrasaLin.csproj" >/dev/null
@@ -31,6 +33,22 @@ if [ -z "${DISPLAY:-}" ]; then
     sleep 1
   fi
 fi
+# The voice service stand-in: started unless it already runs; Mono trusts its CA and reaches the
+# fixed host name through its proxy. The setup it serves as the update is the one built here.
+export VOICE_STANDIN_DATA="${VOICE_STANDIN_DATA:-${TMPDIR:-/tmp}/drasalin-voice-standin}"
+voice="$root/stubs/VoiceService/bin/Debug/net10.0/VoiceService.dll"
+[ -f "$voice" ] || dotnet build "$root/stubs/VoiceService" >/dev/null
+[ -f "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" ] || dotnet build "$root/002_DrasaLinSetup/DrasaLinSetup.csproj" >/dev/null
+if ! dotnet "$voice" status >/dev/null 2>&1; then
+  mkdir -p "$VOICE_STANDIN_DATA"
+  nohup dotnet "$voice" serve --installer "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" > "$VOICE_STANDIN_DATA/service.log" 2>&1 &
+  for _ in $(seq 60); do grep -q VOICE_STANDIN_READY=YES "$VOICE_STANDIN_DATA/service.log" 2>/dev/null && break; sleep 0.5; done
+fi
+cert-sync --quiet --user "$VOICE_STANDIN_DATA/ca.pem" >/dev/null 2>&1 || true
+# Windows PowerShell's stand-in runs the updater's script in PowerShell 7.
+export PATH="$PATH:${DRASALIN_PWSH_DIR:-/tmp/drasalin-pwsh}"
+command -v pwsh >/dev/null 2>&1 || dotnet tool install --tool-path "${DRASALIN_PWSH_DIR:-/tmp/drasalin-pwsh}" PowerShell --version 7.6.10 >/dev/null
+export https_proxy="http://${VOICE_STANDIN_HOST:-127.0.0.1}:${VOICE_STANDIN_PROXY_PORT:-18080}"
 cd "$root/stubs/System32"
 if [ "${1:-}" = "setup" ]; then
   shift
