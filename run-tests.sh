@@ -13,4 +13,5 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 dotnet build 001_DrasaLin/DrasaLin.csproj
 dotnet build 002_DrasaLinSetup/DrasaLinSetup.csproj
+dotnet build stubs/VoiceService/VoiceService.csproj
 xvfb-run -a -s "-screen 0 1280x900x24" dotnet test tests/DrasaLin.Tests/DrasaLin.Tests.csproj

@@ -2,6 +2,8 @@ using System.Diagnostics;
 
 namespace DrasaLin.Tests;
 
+using Process = System.Diagnostics.Process;
+
 /// <summary>
 /// Starts the built client as a user does, "mono DrasaLin.exe SWITCH", with its own home folder
 /// so that settings, credentials, keys and the registry stay apart from every other run.

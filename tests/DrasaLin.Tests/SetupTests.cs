@@ -6,6 +6,8 @@ using Setup::DrasaLin.Setup;
 
 namespace DrasaLin.Tests;
 
+using Process = System.Diagnostics.Process;
+
 /// <summary>
 /// The setup as the client's updater runs it, and an install whose payload fails its hash. The
 /// setup's types come in under the "Setup" alias, because it compiles client files of its own.

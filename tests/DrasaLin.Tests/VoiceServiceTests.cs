@@ -1,0 +1,90 @@
+using System.Diagnostics;
+
+namespace DrasaLin.Tests;
+
+using Process = System.Diagnostics.Process;
+
+/// <summary>
+/// Runs the voice service stand-in on its own loopback ports and data folder for the tests that
+/// need the service.
+/// </summary>
+public sealed class VoiceServiceFixture : IDisposable
+{
+    private static readonly string Service = Path.Combine(ClientProcess.RepositoryRoot, "stubs", "VoiceService", "bin", "Debug", "net10.0", "VoiceService.dll");
+    private readonly Process service;
+
+    public VoiceServiceFixture()
+    {
+        Data = Path.Combine(Path.GetTempPath(), "drasalin-voice-" + Guid.NewGuid().ToString("N"));
+        Environment = new()
+        {
+            ["VOICE_STANDIN_DATA"] = Data,
+            ["VOICE_STANDIN_PROXY_PORT"] = "28080",
+            ["VOICE_STANDIN_HTTPS_PORT"] = "28443",
+            ["VOICE_STANDIN_ADMIN_PORT"] = "28081",
+            ["VOICE_STANDIN_CONTROL_PORT"] = "27443",
+            ["VOICE_STANDIN_MEDIA_PORT"] = "27444"
+        };
+        service = StartService("serve");
+        for (string? line; (line = service.StandardOutput.ReadLine()) is not null && !line.Contains("VOICE_STANDIN_READY=YES");)
+        {
+        }
+        Assert.False(service.HasExited, "The voice service stand-in did not start.");
+    }
+
+    public string Data { get; }
+    public Dictionary<string, string> Environment { get; }
+
+    /// <summary>
+    /// A ticket job, as the self-tests read it on standard input.
+    /// </summary>
+    public string TicketJob(string kind)
+    {
+        using Process job = StartService("ticket-job " + kind);
+        string text = job.StandardOutput.ReadToEnd();
+        job.WaitForExit();
+        Assert.Equal(0, job.ExitCode);
+        return text;
+    }
+
+    public void Dispose()
+    {
+        service.Kill();
+        service.Dispose();
+    }
+
+    private Process StartService(string arguments)
+    {
+        ProcessStartInfo start = new("dotnet", "\"" + Service + "\" " + arguments)
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true
+        };
+        foreach (KeyValuePair<string, string> variable in Environment)
+            start.EnvironmentVariables[variable.Key] = variable.Value;
+        return Process.Start(start)!;
+    }
+}
+
+/// <summary>
+/// The self-tests that read a ticket job from standard input, against the stand-in.
+/// </summary>
+public class VoiceServiceTests(VoiceServiceFixture voice) : IClassFixture<VoiceServiceFixture>
+{
+    [Fact]
+    public void SessionSelfTestBootstrapsOverTls13()
+    {
+        ClientProcess.AssertPassed(new ClientProcess().Run("--session-self-test", voice.TicketJob("session")), "PRIVATE_VOICE_SESSION_SELF_TEST");
+    }
+
+    [Theory]
+    [InlineData("--live-media-self-test", "live-media", "PRIVATE_VOICE_LIVE_MEDIA_SELF_TEST")]
+    [InlineData("--real-audio-self-test", "real-audio", "PRIVATE_VOICE_REAL_AUDIO_SELF_TEST")]
+    [InlineData("--tray-runtime-qualification", "tray-qualification", "PRIVATE_VOICE_TRAY_RUNTIME_QUALIFICATION")]
+    public void TwoTicketJobPassesWithASpokenMicrophone(string switchName, string kind, string passLine)
+    {
+        ClientProcess client = new();
+        client.UseSpeechDevices();
+        ClientProcess.AssertPassed(client.Run(switchName, voice.TicketJob(kind)), passLine);
+    }
+}
