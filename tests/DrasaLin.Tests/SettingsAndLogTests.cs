@@ -4,6 +4,7 @@ namespace DrasaLin.Tests;
 /// The only tests that use ClientPaths in the test process; the static constructor points the
 /// user's data folder at a fresh temporary folder before ClientPaths is first read.
 /// </summary>
+[Collection("voice service")]
 public class SettingsAndLogTests
 {
     static SettingsAndLogTests()

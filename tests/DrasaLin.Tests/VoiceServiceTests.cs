@@ -38,9 +38,14 @@ public sealed class VoiceServiceFixture : IDisposable
     /// <summary>
     /// A ticket job, as the self-tests read it on standard input.
     /// </summary>
-    public string TicketJob(string kind)
+    public string TicketJob(string kind) => Operator("ticket-job " + kind);
+
+    /// <summary>
+    /// Runs an operator verb against the running stand-in and returns what it printed.
+    /// </summary>
+    public string Operator(string arguments)
     {
-        using Process job = StartService("ticket-job " + kind);
+        using Process job = StartService(arguments);
         string text = job.StandardOutput.ReadToEnd();
         job.WaitForExit();
         Assert.Equal(0, job.ExitCode);
@@ -67,9 +72,19 @@ public sealed class VoiceServiceFixture : IDisposable
 }
 
 /// <summary>
+/// One stand-in serves every test of this collection, one test at a time; the tests that set the
+/// test process's own environment belong to it too.
+/// </summary>
+[CollectionDefinition("voice service")]
+public class VoiceServiceCollection : ICollectionFixture<VoiceServiceFixture>
+{
+}
+
+/// <summary>
 /// The self-tests that read a ticket job from standard input, against the stand-in.
 /// </summary>
-public class VoiceServiceTests(VoiceServiceFixture voice) : IClassFixture<VoiceServiceFixture>
+[Collection("voice service")]
+public class VoiceServiceTests(VoiceServiceFixture voice)
 {
     [Fact]
     public void SessionSelfTestBootstrapsOverTls13()
