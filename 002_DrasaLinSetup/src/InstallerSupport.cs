@@ -55,24 +55,7 @@ internal sealed record PayloadFile(string RelativePath, byte[] Content, string S
 /// </summary>
 internal static class InstallerLog
 {
-    private static readonly object Sync = new();
-
     public static string PathForDisplay { get; } = Path.Combine(ClientPaths.Root, "setup.log");
 
-    public static void Write(string eventName, string detail)
-    {
-        try
-        {
-            string line = DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture) + " " + eventName + " "
-                + detail.Replace('\r', ' ').Replace('\n', ' ') + Environment.NewLine;
-            lock (Sync)
-            {
-                Directory.CreateDirectory(ClientPaths.Root);
-                File.AppendAllText(PathForDisplay, line);
-            }
-        }
-        catch
-        {
-        }
-    }
+    public static void Write(string eventName, string detail) => ClientLog.Append(PathForDisplay, eventName, detail, long.MaxValue);
 }
