@@ -23,7 +23,8 @@ public sealed class VoiceServiceFixture : IDisposable
             ["VOICE_STANDIN_HTTPS_PORT"] = "28443",
             ["VOICE_STANDIN_ADMIN_PORT"] = "28081",
             ["VOICE_STANDIN_CONTROL_PORT"] = "27443",
-            ["VOICE_STANDIN_MEDIA_PORT"] = "27444"
+            ["VOICE_STANDIN_MEDIA_PORT"] = "27444",
+            ["VOICE_STANDIN_INSTALLER"] = Path.Combine(ClientProcess.RepositoryRoot, "002_DrasaLinSetup", "bin", "Debug", "net48", "DrasaLinSetup.exe")
         };
         service = StartService("serve");
         for (string? line; (line = service.StandardOutput.ReadLine()) is not null && !line.Contains("VOICE_STANDIN_READY=YES");)
@@ -50,6 +51,28 @@ public sealed class VoiceServiceFixture : IDisposable
         job.WaitForExit();
         Assert.Equal(0, job.ExitCode);
         return text;
+    }
+
+    /// <summary>
+    /// Lets the client's own classes in the test process reach the stand-in as start.sh lets the
+    /// client: its variables, the proxy, stubs/bin on PATH (the browser stand-in), and its CA in a
+    /// Mono trust store under fresh data and configuration folders.
+    /// </summary>
+    public void UseInThisProcess()
+    {
+        if (System.Environment.GetEnvironmentVariable("https_proxy") is not null)
+            return;
+        foreach (KeyValuePair<string, string> variable in Environment)
+            System.Environment.SetEnvironmentVariable(variable.Key, variable.Value);
+        string home = Path.Combine(Data, "test-process");
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        System.Environment.SetEnvironmentVariable("PATH", Path.Combine(ClientProcess.RepositoryRoot, "stubs", "bin") + ":" + System.Environment.GetEnvironmentVariable("PATH"));
+        ProcessStartInfo trust = new("cert-sync", "--quiet --user \"" + Path.Combine(Data, "ca.pem") + "\"") { UseShellExecute = false };
+        trust.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
+        using (Process sync = Process.Start(trust)!)
+            sync.WaitForExit();
+        System.Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:28080");
     }
 
     public void Dispose()
