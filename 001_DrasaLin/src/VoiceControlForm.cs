@@ -202,22 +202,16 @@ internal sealed class VoiceControlForm : Form
         try
         {
             appearanceBox.SelectedIndex = string.Equals(settings.AppearanceMode, "light", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-            IReadOnlyList<string> microphones = AudioDevices.GetActiveCaptureDevices();
             microphoneBox.Items.Clear();
-            microphoneBox.Items.AddRange(microphones.ToArray<object>());
-            microphoneBox.SelectedIndex = microphones.ToList().FindIndex(name => string.Equals(name, settings.PreferredMicrophone, StringComparison.OrdinalIgnoreCase));
+            microphoneBox.Items.AddRange(AudioDevices.GetActiveCaptureDevices().ToArray<object>());
             playbackBox.Items.Clear();
             playbackBox.Items.Add("Windows default playback device");
             playbackBox.Items.AddRange(AudioDevices.GetActivePlaybackDevices().Select(device => (object)device.Name).ToArray());
-            playbackBox.SelectedIndex = Math.Max(0, AudioDevices.GetActivePlaybackDevices().ToList().FindIndex(device => string.Equals(device.Name, settings.PreferredPlaybackDevice, StringComparison.OrdinalIgnoreCase)) + 1);
-            volumeSlider.Value = settings.PlaybackVolumePercent;
             releaseTailSlider.Value = settings.PushToTalkReleaseTailMilliseconds;
             thresholdSlider.Value = settings.OpenMicrophoneThresholdDbfs;
-            muteToggle.Checked = settings.Muted;
-            deafenToggle.Checked = settings.Deafened;
             pushToTalkToggle.Checked = settings.PushToTalkEnabled;
             minimizeToTrayToggle.Checked = settings.MinimizeToSystemTray;
-            autoConnectToggle.Checked = settings.AutoConnect;
+            ShowSharedSettings(settings);
         }
         finally
         {
@@ -232,16 +226,11 @@ internal sealed class VoiceControlForm : Form
     /// </summary>
     public void UpdateState(string status, bool transmitting, bool enrolled, bool connected)
     {
-        // The tray menu and the hotkeys change these settings too, so the controls follow them
-        // without the device lists being rebuilt.
+        // The controls follow the tray's and the hotkeys' changes without the device lists being
+        // rebuilt.
         ClientSettings settings = getSettings();
         refreshing = true;
-        muteToggle.Checked = settings.Muted;
-        deafenToggle.Checked = settings.Deafened;
-        autoConnectToggle.Checked = settings.AutoConnect;
-        volumeSlider.Value = settings.PlaybackVolumePercent;
-        microphoneBox.SelectedIndex = microphoneBox.Items.IndexOf(settings.PreferredMicrophone);
-        playbackBox.SelectedIndex = Math.Max(0, playbackBox.Items.IndexOf(settings.PreferredPlaybackDevice));
+        ShowSharedSettings(settings);
         refreshing = false;
         ShowSettingTexts(settings);
         statusLabel.Text = transmitting ? status + "  ● TRANSMITTING" : status;
@@ -329,6 +318,30 @@ internal sealed class VoiceControlForm : Form
             RefreshFromSettings();
             messageLabel.Text = exception.Message;
         }
+    }
+
+    /// <summary>
+    /// The settings the tray menu and the hotkeys change too. Device names match as the capture
+    /// and playback code match them, ignoring case; the first playback entry is the default.
+    /// </summary>
+    private void ShowSharedSettings(ClientSettings settings)
+    {
+        muteToggle.Checked = settings.Muted;
+        deafenToggle.Checked = settings.Deafened;
+        autoConnectToggle.Checked = settings.AutoConnect;
+        volumeSlider.Value = settings.PlaybackVolumePercent;
+        microphoneBox.SelectedIndex = IndexOfName(microphoneBox, settings.PreferredMicrophone, 0);
+        playbackBox.SelectedIndex = Math.Max(0, IndexOfName(playbackBox, settings.PreferredPlaybackDevice, 1));
+    }
+
+    private static int IndexOfName(ComboBox box, string name, int first)
+    {
+        for (int index = first; index < box.Items.Count; index++)
+        {
+            if (string.Equals(box.Items[index] as string, name, StringComparison.OrdinalIgnoreCase))
+                return index;
+        }
+        return -1;
     }
 
     private void ShowSettingTexts(ClientSettings settings)
