@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using NAudio.Wave;
 
 namespace NAudio;
@@ -36,6 +37,20 @@ internal static class FileAudioEndpoints
     }
 
     public static string Name(string path) => Path.GetFileNameWithoutExtension(path);
+
+    /// <summary>
+    /// Raises a device's stopped event on the synchronization context it was created on, as
+    /// NAudio does, or on the calling thread when there was none.
+    /// </summary>
+    public static void RaiseStopped(SynchronizationContext? context, EventHandler<StoppedEventArgs>? handler, object sender, Exception? failure)
+    {
+        if (handler is null)
+            return;
+        if (context is null)
+            handler(sender, new StoppedEventArgs(failure));
+        else
+            context.Post(_ => handler(sender, new StoppedEventArgs(failure)), null);
+    }
 
     /// <summary>
     /// Appends played bytes to a device file kept as a plain WAV (RIFF, fmt, data: a 44-byte header

@@ -113,13 +113,7 @@ public class WasapiCapture : IWaveIn
             reader.Dispose();
             captureThread = null;
         }
-        var handler = RecordingStopped;
-        if (handler is null)
-            return;
-        if (syncContext is null)
-            handler(this, new StoppedEventArgs(failure));
-        else
-            syncContext.Post(_ => handler(this, new StoppedEventArgs(failure)), null);
+        FileAudioEndpoints.RaiseStopped(syncContext, RecordingStopped, this, failure);
     }
 
     /// <summary>Reads the file and starts again at its end; an empty file reads as silence.</summary>

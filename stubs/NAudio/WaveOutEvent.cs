@@ -149,13 +149,7 @@ public class WaveOutEvent : IWavePlayer
             failure = exception;
         }
         playbackState = PlaybackState.Stopped;
-        var handler = PlaybackStopped;
-        if (handler is null)
-            return;
-        if (syncContext is null)
-            handler(this, new StoppedEventArgs(failure));
-        else
-            syncContext.Post(_ => handler(this, new StoppedEventArgs(failure)), null);
+        FileAudioEndpoints.RaiseStopped(syncContext, PlaybackStopped, this, failure);
     }
 
     private static void ApplyVolume(byte[] data, int count, WaveFormat format, float gain)
