@@ -12,6 +12,7 @@ public sealed class VoiceServiceFixture : IDisposable
 {
     private static readonly string Service = Path.Combine(ClientProcess.RepositoryRoot, "stubs", "VoiceService", "bin", "Debug", "net10.0", "VoiceService.dll");
     private readonly Process service;
+    private bool usedInThisProcess;
 
     public VoiceServiceFixture()
     {
@@ -60,8 +61,9 @@ public sealed class VoiceServiceFixture : IDisposable
     /// </summary>
     public void UseInThisProcess()
     {
-        if (System.Environment.GetEnvironmentVariable("https_proxy") is not null)
+        if (usedInThisProcess)
             return;
+        usedInThisProcess = true;
         foreach (KeyValuePair<string, string> variable in Environment)
             System.Environment.SetEnvironmentVariable(variable.Key, variable.Value);
         string home = Path.Combine(Data, "test-process");
