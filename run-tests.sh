@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Builds the client, its stand-ins and the tests, then runs every test under Xvfb.
-# Installs Mono, Xvfb, gcc and the other Debian packages the tests use where they are missing.
+# Installs Mono, Xvfb, gcc, trayer (the notification area ./start.sh starts) and the other Debian
+# packages the tests use where they are missing.
 set -euo pipefail
 cd "$(dirname "$0")"
 need=()
-for pair in mono:mono-complete xvfb-run:xvfb xauth:xauth gcc:gcc sox:sox espeak-ng:espeak-ng; do
+for pair in mono:mono-complete xvfb-run:xvfb xauth:xauth gcc:gcc sox:sox espeak-ng:espeak-ng trayer:trayer; do
   command -v "${pair%%:*}" >/dev/null 2>&1 || need+=("${pair#*:}")
 done
 if [ ${#need[@]} -gt 0 ]; then

@@ -6,7 +6,8 @@
 #   - stubs/bin first on PATH (browser, Explorer and Notepad stand-ins).
 #   - DRASALIN_AUDIO_DEVICES: the device folder; without it, ~/.drasalin-devices with a spoken
 #     microphone and one playback device.
-#   - DRASALIN_FOREGROUND_PID_FILE: the file holding the foreground window's process id.
+#   - DRASALIN_FOREGROUND_PID_FILE: the file holding the foreground window's process id;
+#     DRASALIN_KEYS_DOWN_FILE: the file listing the virtual-key codes held down.
 #   - The client runs from stubs/System32, where it finds WindowsPowerShell/v1.0/powershell.exe.
 #   - The voice service stand-in (stubs/VoiceService) runs or is started, data in
 #     VOICE_STANDIN_DATA (default /tmp/drasalin-voice-standin); https_proxy points at it.
@@ -16,6 +17,7 @@ root="$(cd "$(dirname "$0")" && pwd)"
 export PATH="$root/stubs/bin:$PATH"
 export MONO_IOMAP=all
 export DRASALIN_FOREGROUND_PID_FILE="${DRASALIN_FOREGROUND_PID_FILE:-$HOME/.drasalin-foreground-pid}"
+export DRASALIN_KEYS_DOWN_FILE="${DRASALIN_KEYS_DOWN_FILE:-$HOME/.drasalin-keys-down}"
 if [ -z "${DRASALIN_AUDIO_DEVICES:-}" ]; then
   export DRASALIN_AUDIO_DEVICES="$HOME/.drasalin-devices"
   if [ ! -d "$DRASALIN_AUDIO_DEVICES" ]; then

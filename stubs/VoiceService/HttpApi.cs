@@ -29,7 +29,7 @@ internal sealed class Enrollment
 internal sealed class ServiceState
 {
     public static readonly string[] SessionStatuses = ["issued", "waiting_for_spawn", "server_not_ready", "upgrade_required", "sign_in_required"];
-    public static readonly string[] UpdateModes = ["newer", "none", "badhash"];
+    public static readonly string[] UpdateModes = ["newer", "none", "badhash", "required"];
     private readonly object deviceLock = new();
     private readonly string devicesPath;
     private readonly Dictionary<string, DeviceRecord> devices;
@@ -363,7 +363,7 @@ internal static class HttpApi
             ["channel"] = "closed-beta",
             ["latest_version"] = LatestFor(state),
             ["minimum_version"] = CurrentVersion,
-            ["mandatory"] = false,
+            ["mandatory"] = state.UpdateMode == "required",
             ["installer_filename"] = filename,
             ["installer_sha256"] = state.InstallerSha256,
             ["installer_url"] = $"https://{StandInOptions.ServiceHost}{ApiPrefix}/update-installer/{filename}",

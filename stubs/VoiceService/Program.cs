@@ -90,7 +90,7 @@ internal static class Program
         "       VoiceService status\n" +
         "       VoiceService mute <deviceId|all> [seconds]\n" +
         "       VoiceService unmute <deviceId|all>\n" +
-        "       VoiceService update-mode newer|none|badhash\n" +
+        "       VoiceService update-mode newer|none|badhash|required\n" +
         "       VoiceService session-status issued|waiting_for_spawn|server_not_ready|upgrade_required|sign_in_required\n" +
         "       VoiceService revoke <deviceId>\n" +
         "       VoiceService ticket-job session|live-media|real-audio|tray-qualification [count] [--out FILE]";

@@ -3,7 +3,10 @@
  * Mono resolves [DllImport("user32.dll")] to libuser32.so in the assembly's folder.
  * Build: gcc -shared -fPIC -O2 -o OUT/libuser32.so stubs/win32/user32.c
  *
- * GetAsyncKeyState:          no key is ever down (returns 0).
+ * GetAsyncKeyState:          a key is down (0x8000) while its virtual-key code is listed in the file
+ *                            named by the environment variable DRASALIN_KEYS_DOWN_FILE, read again
+ *                            on every call; codes are decimal or 0x-hex, separated by white space.
+ *                            No variable or no file: no key is down (returns 0).
  * GetWindowLong/SetWindowLong: values kept in an in-process table per (hwnd, index); Set returns
  *                            the previous value, Get returns what was set (0 if never set).
  * GetForegroundWindow/GetWindowThreadProcessId: the foreground window belongs to the process id
@@ -22,7 +25,24 @@
 
 short GetAsyncKeyState(int vKey)
 {
-    (void)vKey;
+    const char *path = getenv("DRASALIN_KEYS_DOWN_FILE");
+    if (!path || !*path)
+        return 0;
+    FILE *file = fopen(path, "r");
+    if (!file)
+        return 0;
+    char text[4096];
+    size_t length = fread(text, 1, sizeof text - 1, file);
+    fclose(file);
+    text[length] = '\0';
+
+    char *rest;
+    for (char *token = strtok_r(text, " \t\r\n", &rest); token; token = strtok_r(NULL, " \t\r\n", &rest)) {
+        char *end;
+        long code = strtol(token, &end, (token[0] == '0' && (token[1] == 'x' || token[1] == 'X')) ? 16 : 10);
+        if (*end == '\0' && code == vKey)
+            return (short)0x8000;
+    }
     return 0;
 }
 

@@ -37,6 +37,39 @@ public class TrayClientTests
     }
 
     [Fact]
+    public void CtrlF8HotkeyTogglesMuteOncePerPress()
+    {
+        ClientProcess client = new();
+        Directory.CreateDirectory(client.DataDirectory);
+        string settings = Path.Combine(client.DataDirectory, "settings.json");
+        File.WriteAllText(settings, "{\"schemaVersion\":9,\"muteHotkeyKey\":119,\"muteHotkeyModifiers\":1}");
+        string keys = Path.Combine(client.Home, "keys-down");
+        client.Environment["DRASALIN_KEYS_DOWN_FILE"] = keys;
+        using System.Diagnostics.Process running = client.Start("--background");
+        try
+        {
+            for (int wait = 0; wait < 300 && !client.Log.Contains("client_started"); wait++)
+                Thread.Sleep(100);
+            bool MutedAfterHolding(string held)
+            {
+                File.WriteAllText(keys, held);
+                Thread.Sleep(1000);
+                File.WriteAllText(keys, string.Empty);
+                Thread.Sleep(300);
+                return System.Text.Json.JsonSerializer.Deserialize<ClientSettings>(File.ReadAllText(settings), JsonConfiguration.Options)!.Muted;
+            }
+
+            Assert.False(MutedAfterHolding("119"));
+            Assert.True(MutedAfterHolding("17 119"));
+            Assert.False(MutedAfterHolding("0x11 0x77"));
+        }
+        finally
+        {
+            running.Kill();
+        }
+    }
+
+    [Fact]
     public void StartWithWindowsWritesTheRunValue()
     {
         StartupRegistration.SetEnabled(true);

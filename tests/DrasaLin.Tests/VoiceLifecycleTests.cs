@@ -16,6 +16,67 @@ public class VoiceLifecycleTests(VoiceServiceFixture voice)
     [Fact]
     public async Task SignInThenConnectReachesConnected()
     {
+        await WithGameInForeground(async () =>
+        {
+            await using VoiceLifecycleCoordinator lifecycle = new(new AlphaVoiceController(new ClientSettings { PreferredMicrophone = "Speech Microphone" }));
+            Assert.Equal("Sign in required", lifecycle.Status);
+            await SignInAndConnect(lifecycle);
+
+            // A manual disconnect holds automatic connects off; forgetting the device signs out.
+            await lifecycle.DisconnectAsync();
+            await lifecycle.TickAsync(autoConnect: true);
+            Assert.Equal("Disconnected", lifecycle.Status);
+            await lifecycle.ForgetDeviceAsync();
+            Assert.Equal(("Sign in required", false), (lifecycle.Status, lifecycle.IsEnrolled));
+        });
+    }
+
+    [Fact]
+    public async Task PushToTalkSendsMicrophoneFramesOnlyWhileF9IsHeld()
+    {
+        await WithGameInForeground(async () =>
+        {
+            string keys = Path.Combine(voice.Data, "keys-down");
+            File.WriteAllText(keys, string.Empty);
+            Environment.SetEnvironmentVariable("DRASALIN_KEYS_DOWN_FILE", keys);
+            ClientSettings settings = new() { PreferredMicrophone = "Speech Microphone", PushToTalkEnabled = true, PushToTalkKey = System.Windows.Forms.Keys.F9 };
+            await using VoiceLifecycleCoordinator lifecycle = new(new AlphaVoiceController(settings));
+            await SignInAndConnect(lifecycle);
+
+            long released = await UplinkFramesInOneSecond();
+            File.WriteAllText(keys, "120");
+            await Task.Delay(200);
+            long held = await UplinkFramesInOneSecond();
+            File.WriteAllText(keys, string.Empty);
+            await Task.Delay(settings.PushToTalkReleaseTailMilliseconds + 200);
+            long afterTail = await UplinkFramesInOneSecond();
+            // 50 frames a second while held; at most one idle keepalive otherwise.
+            Assert.True(released <= 1 && held >= 40 && afterTail <= 1, $"released {released}, held {held}, after the tail {afterTail}");
+            await lifecycle.ForgetDeviceAsync();
+        });
+    }
+
+    /// <summary>
+    /// Signs this device in through the browser stand-in, then connects at once.
+    /// </summary>
+    private static async Task SignInAndConnect(VoiceLifecycleCoordinator lifecycle)
+    {
+        await lifecycle.BeginEnrollmentAsync();
+        await Until(() => lifecycle.Status != "Complete Steam sign-in in your browser");
+        Assert.Equal("Waiting for The Isle", lifecycle.Status);
+        Assert.True(lifecycle.IsEnrolled);
+
+        await lifecycle.TickAsync(autoConnect: false, force: true);
+        await Until(() => lifecycle.Status.StartsWith("Connected"));
+        Assert.StartsWith("Connected", lifecycle.Status);
+    }
+
+    /// <summary>
+    /// Runs the body with the stand-in's environment, a spoken microphone and a running game
+    /// process that has the foreground.
+    /// </summary>
+    private async Task WithGameInForeground(Func<Task> body)
+    {
         voice.UseInThisProcess();
         ClientProcess devices = new();
         devices.UseSpeechDevices();
@@ -28,28 +89,28 @@ public class VoiceLifecycleTests(VoiceServiceFixture voice)
         Environment.SetEnvironmentVariable("DRASALIN_FOREGROUND_PID_FILE", foreground);
         try
         {
-            await using VoiceLifecycleCoordinator lifecycle = new(new AlphaVoiceController(new ClientSettings { PreferredMicrophone = "Speech Microphone" }));
-            Assert.Equal("Sign in required", lifecycle.Status);
-            await lifecycle.BeginEnrollmentAsync();
-            await Until(() => lifecycle.Status != "Complete Steam sign-in in your browser");
-            Assert.Equal("Waiting for The Isle", lifecycle.Status);
-            Assert.True(lifecycle.IsEnrolled);
-
-            await lifecycle.TickAsync(autoConnect: false, force: true);
-            await Until(() => lifecycle.Status.StartsWith("Connected"));
-            Assert.StartsWith("Connected", lifecycle.Status);
-
-            // A manual disconnect holds automatic connects off; forgetting the device signs out.
-            await lifecycle.DisconnectAsync();
-            await lifecycle.TickAsync(autoConnect: true);
-            Assert.Equal("Disconnected", lifecycle.Status);
-            await lifecycle.ForgetDeviceAsync();
-            Assert.Equal(("Sign in required", false), (lifecycle.Status, lifecycle.IsEnrolled));
+            await body();
         }
         finally
         {
             running.Kill();
         }
+    }
+
+    /// <summary>
+    /// How many uplink datagrams the stand-in's live sessions received in one second.
+    /// </summary>
+    private async Task<long> UplinkFramesInOneSecond()
+    {
+        long before = UplinkFrames();
+        await Task.Delay(1000);
+        return UplinkFrames() - before;
+    }
+
+    private long UplinkFrames()
+    {
+        using System.Text.Json.JsonDocument status = System.Text.Json.JsonDocument.Parse(voice.Operator("status"));
+        return status.RootElement.GetProperty("sessions").EnumerateArray().Sum(session => session.GetProperty("uplink_frames").GetInt64());
     }
 
     private static async Task Until(Func<bool> condition)
