@@ -23,18 +23,27 @@
 
 #define FOREGROUND_HANDLE_BASE ((intptr_t)0x10000)
 
-short GetAsyncKeyState(int vKey)
+/* Reads the file named by the environment variable into text (NUL-terminated, at most size - 1
+ * bytes); returns 0 when the variable is unset or empty or the file cannot be opened. */
+static int read_named_file(const char *variable, char *text, size_t size)
 {
-    const char *path = getenv("DRASALIN_KEYS_DOWN_FILE");
+    const char *path = getenv(variable);
     if (!path || !*path)
         return 0;
     FILE *file = fopen(path, "r");
     if (!file)
         return 0;
-    char text[4096];
-    size_t length = fread(text, 1, sizeof text - 1, file);
+    size_t length = fread(text, 1, size - 1, file);
     fclose(file);
     text[length] = '\0';
+    return 1;
+}
+
+short GetAsyncKeyState(int vKey)
+{
+    char text[4096];
+    if (!read_named_file("DRASALIN_KEYS_DOWN_FILE", text, sizeof text))
+        return 0;
 
     char *rest;
     for (char *token = strtok_r(text, " \t\r\n", &rest); token; token = strtok_r(NULL, " \t\r\n", &rest)) {
@@ -116,16 +125,9 @@ int SetWindowLong(intptr_t hwnd, int index, int value)
 /* Returns the pid in the foreground file, or 0 when there is no foreground window. */
 static uint32_t read_foreground_pid(void)
 {
-    const char *path = getenv("DRASALIN_FOREGROUND_PID_FILE");
-    if (!path || !*path)
-        return 0;
-    FILE *file = fopen(path, "r");
-    if (!file)
-        return 0;
     char text[64];
-    size_t length = fread(text, 1, sizeof text - 1, file);
-    fclose(file);
-    text[length] = '\0';
+    if (!read_named_file("DRASALIN_FOREGROUND_PID_FILE", text, sizeof text))
+        return 0;
 
     char *start = text;
     while (*start == ' ' || *start == '\t' || *start == '\r' || *start == '\n')
