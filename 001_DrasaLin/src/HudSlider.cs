@@ -104,6 +104,15 @@ internal sealed class HudSlider : System.Windows.Forms.Control
         Capture = false;
     }
 
+    /// <summary>
+    /// The arrow keys step the value, so they reach OnKeyDown instead of moving the focus.
+    /// </summary>
+    protected override bool IsInputKey(System.Windows.Forms.Keys keyData) => keyData switch
+    {
+        System.Windows.Forms.Keys.Left or System.Windows.Forms.Keys.Right or System.Windows.Forms.Keys.Up or System.Windows.Forms.Keys.Down => true,
+        _ => base.IsInputKey(keyData),
+    };
+
     protected override void OnKeyDown(System.Windows.Forms.KeyEventArgs eventArgs)
     {
         switch (eventArgs.KeyCode)

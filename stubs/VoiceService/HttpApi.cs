@@ -266,15 +266,15 @@ internal static class HttpApi
         var now = DateTimeOffset.UtcNow;
         var device = state.FindDevice(deviceId);
         var credential = authorization.StartsWith("Bearer ", StringComparison.Ordinal) ? authorization[7..].Trim() : "";
-        // Unknown, revoked or expired devices and wrong credentials all get 401, which makes the
-        // client forget its credential and enroll again.
+        // Unknown, revoked or expired devices and wrong credentials all get 401 with no body, which
+        // makes the client forget its credential and enroll again.
         if (device is null || credential.Length == 0 || device.ExpiresAtUnix <= now.ToUnixTimeSeconds() ||
             !CryptographicOperations.FixedTimeEquals(
                 Encoding.ASCII.GetBytes(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(credential)))),
                 Encoding.ASCII.GetBytes(device.CredentialSha256)))
         {
             state.Log($"session_unauthorized device_id={Sanitise(deviceId)}");
-            await WriteJson(context, 401, new JsonObject { ["status"] = "sign_in_required" });
+            context.Response.StatusCode = 401;
             return;
         }
         if (body is null || !long.TryParse(timestampText, NumberStyles.None, CultureInfo.InvariantCulture, out var timestamp) ||

@@ -18,14 +18,25 @@ public class VoiceLifecycleTests(VoiceServiceFixture voice)
     {
         await WithGameInForeground(async () =>
         {
-            await using VoiceLifecycleCoordinator lifecycle = new(new AlphaVoiceController(new ClientSettings { PreferredMicrophone = "Speech Microphone" }));
+            AlphaVoiceController controller = new(new ClientSettings { PreferredMicrophone = "Speech Microphone" });
+            await using VoiceLifecycleCoordinator lifecycle = new(controller);
             Assert.Equal("Sign in required", lifecycle.Status);
             await SignInAndConnect(lifecycle);
+
+            // A second connect is refused and leaves the running session as it was.
+            await controller.ConnectAsync(new AlphaSessionInput("127.0.0.1", 1, default));
+            Assert.True(controller.IsSessionActive);
+            Assert.StartsWith("Connected", lifecycle.Status);
 
             // A manual disconnect holds automatic connects off; forgetting the device signs out.
             await lifecycle.DisconnectAsync();
             await lifecycle.TickAsync(autoConnect: true);
             Assert.Equal("Disconnected", lifecycle.Status);
+
+            // A revoked device gets a 401 with no body, which clears the credential.
+            voice.Operator("revoke " + System.Text.Encoding.UTF8.GetString(new CredentialManagerStore().Read("device-id")!));
+            await lifecycle.TickAsync(autoConnect: true, force: true);
+            Assert.Equal(("Sign in required", false), (lifecycle.Status, lifecycle.IsEnrolled));
             await lifecycle.ForgetDeviceAsync();
             Assert.Equal(("Sign in required", false), (lifecycle.Status, lifecycle.IsEnrolled));
         });

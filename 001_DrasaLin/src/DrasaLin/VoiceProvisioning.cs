@@ -120,10 +120,11 @@ sealed class VoiceApiClient : IDisposable
                 request.Content = new ByteArrayContent(body);
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                 using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-                var session = await response.Content.ReadFromJsonAsync<SessionResponse>(JsonConfiguration.Options, cancellationToken);
                 // A 401 wipes every stored entry, so HasValidCredential then returns false and the
-                // next call needs a fresh enrollment.
+                // next call needs a fresh enrollment. It is checked before the body is read, which
+                // a 401 may leave empty.
                 if (response.StatusCode == HttpStatusCode.Unauthorized) { ClearLocalCredential(); return ("sign_in_required", null); }
+                var session = await response.Content.ReadFromJsonAsync<SessionResponse>(JsonConfiguration.Options, cancellationToken);
                 if (session is null || string.IsNullOrWhiteSpace(session.Status)) return ("temporarily_unavailable", null);
                 // Any status other than "issued" goes back to the caller word for word, whatever
                 // the HTTP status; the success code is checked only for "issued".

@@ -47,7 +47,11 @@ internal sealed class LiveMicrophoneCapture : IAsyncDisposable
             format.Channels != 2 ||
             format.BitsPerSample != 32 ||
             format.Encoding != WaveFormatEncoding.IeeeFloat)
+        {
+            capture.Dispose();
+            device.Dispose();
             throw new InvalidOperationException("Tray alpha requires 48 kHz stereo IEEE-float capture.");
+        }
 
         // Holds at most 25 frames (0.5 s). When the reader lags, the oldest audio is dropped
         // instead of the capture callback blocking.

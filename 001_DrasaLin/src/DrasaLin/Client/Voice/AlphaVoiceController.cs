@@ -358,8 +358,8 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
         await gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            // Only one session may run at a time. The exception is caught below and shown as a
-            // failed status.
+            // Only one session may run at a time. The exception is caught below and logged; the
+            // running session keeps its state and status.
             if (sessionTask is not null && !sessionTask.IsCompleted)
             {
                 throw new InvalidOperationException("A voice session is already active.");
@@ -376,8 +376,11 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
 
         catch (Exception exception)
         {
-            sessionActive = false;
-            SetStatus($"Failed: {Humanise(exception.Message)}");
+            if (sessionTask is null || sessionTask.IsCompleted)
+            {
+                sessionActive = false;
+                SetStatus($"Failed: {Humanise(exception.Message)}");
+            }
             ClientLog.Write(
                 "session_start_failed",
                 $"{exception.GetType().Name}: {exception.Message}");
