@@ -12,7 +12,7 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${need[@]}"
 fi
-dotnet build 001_DrasaLin/DrasaLin.csproj
-dotnet build 002_DrasaLinSetup/DrasaLinSetup.csproj
+dotnet build DrasaLin/DrasaLin.csproj
+dotnet build DrasaLinSetup/DrasaLinSetup.csproj
 dotnet build stubs/VoiceService/VoiceService.csproj
 xvfb-run -a -s "-screen 0 1280x900x24" dotnet test tests/DrasaLin.Tests/DrasaLin.Tests.csproj

@@ -13,7 +13,7 @@
 #     VOICE_STANDIN_DATA (default /tmp/drasalin-voice-standin); https_proxy points at it.
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
-[ -f "$root/001_DrasaLin/bin/Debug/net48/DrasaLin.exe" ] || dotnet build "$root/001_DrasaLin/DrasaLin.csproj" >/dev/null
+[ -f "$root/DrasaLin/bin/Debug/net48/DrasaLin.exe" ] || dotnet build "$root/DrasaLin/DrasaLin.csproj" >/dev/null
 export PATH="$root/stubs/bin:$PATH"
 export MONO_IOMAP=all
 export DRASALIN_FOREGROUND_PID_FILE="${DRASALIN_FOREGROUND_PID_FILE:-$HOME/.drasalin-foreground-pid}"
@@ -40,10 +40,10 @@ fi
 export VOICE_STANDIN_DATA="${VOICE_STANDIN_DATA:-${TMPDIR:-/tmp}/drasalin-voice-standin}"
 voice="$root/stubs/VoiceService/bin/Debug/net10.0/VoiceService.dll"
 [ -f "$voice" ] || dotnet build "$root/stubs/VoiceService" >/dev/null
-[ -f "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" ] || dotnet build "$root/002_DrasaLinSetup/DrasaLinSetup.csproj" >/dev/null
+[ -f "$root/DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" ] || dotnet build "$root/DrasaLinSetup/DrasaLinSetup.csproj" >/dev/null
 if ! dotnet "$voice" status >/dev/null 2>&1; then
   mkdir -p "$VOICE_STANDIN_DATA"
-  nohup dotnet "$voice" serve --installer "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" > "$VOICE_STANDIN_DATA/service.log" 2>&1 &
+  nohup dotnet "$voice" serve --installer "$root/DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" > "$VOICE_STANDIN_DATA/service.log" 2>&1 &
   for _ in $(seq 60); do grep -q VOICE_STANDIN_READY=YES "$VOICE_STANDIN_DATA/service.log" 2>/dev/null && break; sleep 0.5; done
 fi
 cert-sync --quiet --user "$VOICE_STANDIN_DATA/ca.pem" >/dev/null 2>&1 || true
@@ -54,7 +54,7 @@ export https_proxy="http://${VOICE_STANDIN_HOST:-127.0.0.1}:${VOICE_STANDIN_PROX
 cd "$root/stubs/System32"
 if [ "${1:-}" = "setup" ]; then
   shift
-  [ -f "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" ] || dotnet build "$root/002_DrasaLinSetup/DrasaLinSetup.csproj" >/dev/null
-  exec mono "$root/002_DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" "$@"
+  [ -f "$root/DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" ] || dotnet build "$root/DrasaLinSetup/DrasaLinSetup.csproj" >/dev/null
+  exec mono "$root/DrasaLinSetup/bin/Debug/net48/DrasaLinSetup.exe" "$@"
 fi
-exec mono "$root/001_DrasaLin/bin/Debug/net48/DrasaLin.exe" "$@"
+exec mono "$root/DrasaLin/bin/Debug/net48/DrasaLin.exe" "$@"

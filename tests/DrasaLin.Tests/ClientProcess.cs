@@ -11,7 +11,7 @@ using Process = System.Diagnostics.Process;
 internal sealed class ClientProcess
 {
     public static string RepositoryRoot { get; } = FindRoot();
-    public static string ClientDirectory => Path.Combine(RepositoryRoot, "001_DrasaLin", "bin", "Debug", "net48");
+    public static string ClientDirectory => Path.Combine(RepositoryRoot, "DrasaLin", "bin", "Debug", "net48");
 
     public ClientProcess()
     {
@@ -90,7 +90,7 @@ internal sealed class ClientProcess
     private static string FindRoot()
     {
         string? directory = AppContext.BaseDirectory;
-        while (directory is not null && !Directory.Exists(Path.Combine(directory, "001_DrasaLin")))
+        while (directory is not null && !Directory.Exists(Path.Combine(directory, "DrasaLin")))
             directory = Path.GetDirectoryName(directory);
         return directory ?? throw new InvalidOperationException("The repository root was not found.");
     }

@@ -14,7 +14,7 @@ using Process = System.Diagnostics.Process;
 /// </summary>
 public class SetupTests
 {
-    private static string SetupDirectory => Path.Combine(ClientProcess.RepositoryRoot, "002_DrasaLinSetup", "bin", "Debug", "net48");
+    private static string SetupDirectory => Path.Combine(ClientProcess.RepositoryRoot, "DrasaLinSetup", "bin", "Debug", "net48");
 
     /// <summary>
     /// The in-process install writes the setup log; this keeps it out of the user's data folder.

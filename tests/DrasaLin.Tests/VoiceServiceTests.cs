@@ -25,7 +25,7 @@ public sealed class VoiceServiceFixture : IDisposable
             ["VOICE_STANDIN_ADMIN_PORT"] = "28081",
             ["VOICE_STANDIN_CONTROL_PORT"] = "27443",
             ["VOICE_STANDIN_MEDIA_PORT"] = "27444",
-            ["VOICE_STANDIN_INSTALLER"] = Path.Combine(ClientProcess.RepositoryRoot, "002_DrasaLinSetup", "bin", "Debug", "net48", "DrasaLinSetup.exe")
+            ["VOICE_STANDIN_INSTALLER"] = Path.Combine(ClientProcess.RepositoryRoot, "DrasaLinSetup", "bin", "Debug", "net48", "DrasaLinSetup.exe")
         };
         service = StartService("serve");
         for (string? line; (line = service.StandardOutput.ReadLine()) is not null && !line.Contains("VOICE_STANDIN_READY=YES");)

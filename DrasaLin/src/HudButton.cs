@@ -84,3 +84,13 @@ internal sealed class HudButton : System.Windows.Forms.Button
         ApplyPalette(Palette);
     }
 }
+
+internal enum HudButtonTone
+{
+    Neutral = 0,
+    Accent = 1,
+    Success = 2,
+    Warning = 3,
+    Danger = 4,
+    Secondary = 5,
+}

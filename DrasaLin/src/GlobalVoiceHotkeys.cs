@@ -298,3 +298,12 @@ internal sealed class HotkeyCaptureDialog : System.Windows.Forms.Form
         return modifiers;
     }
 }
+
+[Flags]
+internal enum HotkeyModifiers
+{
+    None = 0,
+    Control = 1,
+    Shift = 2,
+    Alt = 4,
+}
