@@ -22,7 +22,7 @@ internal sealed class ClientSettings
     public Keys PushToTalkKey { get; set; }
     public HotkeyModifiers PushToTalkHotkeyModifiers { get; set; }
     public int PushToTalkReleaseTailMilliseconds { get; set; } = PttReleaseTailGate.DefaultMilliseconds;
-    public int OpenMicrophoneThresholdDbfs { get; set; } = -42;
+    public int OpenMicrophoneThresholdDbfs { get; set; } = OpenMicrophoneGate.DefaultThresholdDbfs;
     public Keys MuteHotkeyKey { get; set; }
     public HotkeyModifiers MuteHotkeyModifiers { get; set; }
     public Keys DeafenHotkeyKey { get; set; }
@@ -92,7 +92,7 @@ internal static class SettingsStore
         }
         if (settings.SchemaVersion < 7)
         {
-            settings.OpenMicrophoneThresholdDbfs = -42;
+            settings.OpenMicrophoneThresholdDbfs = OpenMicrophoneGate.DefaultThresholdDbfs;
             settings.SchemaVersion = 7;
         }
         if (settings.SchemaVersion < 8)

@@ -23,11 +23,11 @@ internal static class PrivateVoiceAudioPlayback
         int playbackBytesQueued = 0;
         while (frames < expectedFrames)
         {
-            byte[] record = await ReadExactAsync(session.Stream, 600, cancellationToken);
+            byte[] record = await ReadExactAsync(session.Stream, PrivateVoicePacketCodec.PacketBytes, cancellationToken);
             (ulong sequence, byte[] packet) =
                 PrivateVoicePacketCodec.Open(session.MediaKey,
                                              session.DownlinkNoncePrefix,
-                                             session.SessionHandle, 2, record);
+                                             session.SessionHandle, PrivateVoicePacketCodec.DownlinkPacket, record);
             // The first packet must carry sequence 1 and each later packet the previous sequence
             // plus one. Any gap, repeat or reorder ends the call.
             ulong expected = frames == 0 ? 1 : lastSequence + 1;

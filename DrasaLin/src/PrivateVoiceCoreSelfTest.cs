@@ -38,12 +38,12 @@ internal static class PrivateVoiceCoreSelfTest
                 key,
                 noncePrefix,
                 sessionHandle,
-                1,
+                PrivateVoicePacketCodec.UplinkPacket,
                 1,
                 encoded);
             // Seal must pad to the fixed 600-byte size whatever the Opus output length is. The
             // receiver reads exactly this many bytes.
-            if (packet.Length != 600)
+            if (packet.Length != PrivateVoicePacketCodec.PacketBytes)
             {
                 throw new InvalidOperationException("Packet was not 600 bytes.");
             }
@@ -54,7 +54,7 @@ internal static class PrivateVoiceCoreSelfTest
                 key,
                 noncePrefix,
                 sessionHandle,
-                1,
+                PrivateVoicePacketCodec.UplinkPacket,
                 packet);
             encodedPayload = openedPayload;
             if (openedSequence != 1)
@@ -87,7 +87,7 @@ internal static class PrivateVoiceCoreSelfTest
                     key,
                     noncePrefix,
                     sessionHandle,
-                    1,
+                    PrivateVoicePacketCodec.UplinkPacket,
                     tamperedPacket);
             }
             catch (CryptographicException)

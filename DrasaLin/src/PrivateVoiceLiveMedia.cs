@@ -44,7 +44,7 @@ internal static class PrivateVoiceLiveMedia
                 session.MediaKey!,
                 session.UplinkNoncePrefix!,
                 session.SessionHandle,
-                1,
+                PrivateVoicePacketCodec.UplinkPacket,
                 checked((ulong)index + 1),
                 encoded);
 
@@ -89,13 +89,13 @@ internal static class PrivateVoiceLiveMedia
             // and partial reads are stitched together.
             var packet = await ReadExactAsync(
                 session.Stream,
-                600,
+                PrivateVoicePacketCodec.PacketBytes,
                 cancellationToken);
             var (sequence, encoded) = PrivateVoicePacketCodec.Open(
                 session.MediaKey!,
                 session.DownlinkNoncePrefix!,
                 session.SessionHandle,
-                2,
+                PrivateVoicePacketCodec.DownlinkPacket,
                 packet);
 
             // The first packet must carry sequence 1 and each later one exactly the previous plus

@@ -86,8 +86,8 @@ internal static class PrivateVoiceLiveMediaSelfTest
                 throw new InvalidOperationException(
                     "First downlink sequence was not one.");
             }
-            if (controlResult.LastSequence != 150UL ||
-                recipientResult.LastSequence != 150UL)
+            if (controlResult.LastSequence != FrameCount ||
+                recipientResult.LastSequence != FrameCount)
             {
                 throw new InvalidOperationException(
                     "Final downlink sequence differed.");

@@ -11,7 +11,7 @@ internal sealed class PrivateVoiceOpusCodec
     /// Capped at 553 so an encoded frame plus its two-byte length fills exactly the 555-byte packet
     /// plaintext.
     /// </summary>
-    private const int MaximumEncodedBytes = 553;
+    private const int MaximumEncodedBytes = PrivateVoicePacketCodec.MaximumEncodedBytes;
     private readonly int channels;
     private readonly Concentus.Structs.OpusEncoder encoder;
     private readonly Concentus.Structs.OpusDecoder decoder;

@@ -106,7 +106,7 @@ internal sealed class PrivateVoiceSession : IAsyncDisposable
             var packetIntervalMilliseconds = root.GetProperty("packet_interval_ms").GetInt32();
             // The client only speaks 600-byte packets every 20 ms, so any other values are
             // rejected.
-            if (packetBytes != 600 || packetIntervalMilliseconds != 20)
+            if (packetBytes != PrivateVoicePacketCodec.PacketBytes || packetIntervalMilliseconds != 20)
             {
                 throw new InvalidOperationException(
                     "Server media parameters differed from the client protocol.");

@@ -201,12 +201,12 @@ internal static class PrivateVoiceUdpAudioLoopbackSelfTest
             UdpReceiveResult received = await server.ReceiveAsync(cancellationToken);
             // Only 600-byte datagrams are treated as voice packets; any other length is wiped and
             // skipped without counting.
-            if (received.Buffer.Length != 600)
+            if (received.Buffer.Length != PrivateVoicePacketCodec.PacketBytes)
             {
                 CryptographicOperations.ZeroMemory(received.Buffer);
                 continue;
             }
-            (ulong sequence, byte[] encoded) = PrivateVoicePacketCodec.Open(mediaKey, uplinkNoncePrefix, sessionHandle, 1, received.Buffer);
+            (ulong sequence, byte[] encoded) = PrivateVoicePacketCodec.Open(mediaKey, uplinkNoncePrefix, sessionHandle, PrivateVoicePacketCodec.UplinkPacket, received.Buffer);
             CryptographicOperations.ZeroMemory(received.Buffer);
             // Uplink sequences must arrive as 1, 2, 3, … with no gap or reorder, or the test
             // fails.
@@ -217,11 +217,11 @@ internal static class PrivateVoiceUdpAudioLoopbackSelfTest
             }
             // The same sequence number is reused on the downlink, so the player can match frames
             // to its own 1-based index.
-            byte[] downlink = PrivateVoicePacketCodec.Seal(mediaKey, downlinkNoncePrefix, sessionHandle, 2, sequence, encoded);
+            byte[] downlink = PrivateVoicePacketCodec.Seal(mediaKey, downlinkNoncePrefix, sessionHandle, PrivateVoicePacketCodec.DownlinkPacket, sequence, encoded);
             try
             {
                 int sent = await server.SendAsync(downlink, downlink.Length, received.RemoteEndPoint);
-                if (sent != 600)
+                if (sent != PrivateVoicePacketCodec.PacketBytes)
                 {
                     throw new InvalidOperationException("Local UDP downlink length differed.");
                 }

@@ -280,7 +280,7 @@ internal sealed class PrivateVoiceUdpSession : IAsyncDisposable
         string transport = root.GetProperty("transport").GetString() ?? string.Empty;
         string mediaTransport = root.GetProperty("media_transport").GetString() ?? string.Empty;
         if (transport != "tls-tcp-control+udp-media-v1" ||
-            mediaTransport != "udp-datagram-v1")
+            mediaTransport != ReleaseIdentity.MediaTransportVersion)
         {
             throw new InvalidOperationException("Server did not accept UDP media transport.");
         }
@@ -321,7 +321,7 @@ internal sealed class PrivateVoiceUdpSession : IAsyncDisposable
         }
         // These values must match what BuildBootstrapRequest asked for: mono uplink, stereo
         // downlink, 600-byte packets every 20 ms.
-        if (packetBytes != 600 ||
+        if (packetBytes != PrivateVoicePacketCodec.PacketBytes ||
             packetIntervalMs != 20 ||
             string.IsNullOrWhiteSpace(mediaHost) ||
             mediaPort is < 1 or > 65535 ||
@@ -390,7 +390,7 @@ internal sealed class PrivateVoiceUdpSession : IAsyncDisposable
         using Utf8JsonWriter writer = new Utf8JsonWriter(stream);
         writer.WriteStartObject();
         writer.WriteString("operation", "bootstrap");
-        writer.WriteString("media_transport", "udp-datagram-v1");
+        writer.WriteString("media_transport", ReleaseIdentity.MediaTransportVersion);
         writer.WriteNumber("control_status_schema", 1);
         writer.WriteNumber("idle_media_suppression_schema", 1);
         writer.WriteNumber("uplink_channels", 1);

@@ -113,7 +113,7 @@ internal static class PrivateVoiceUdpSessionContractSelfTest
                 key,
                 uplinkPrefix,
                 session,
-                1,
+                PrivateVoicePacketCodec.UplinkPacket,
                 receivedUplink.Buffer);
             try
             {
@@ -142,7 +142,7 @@ internal static class PrivateVoiceUdpSessionContractSelfTest
                     key,
                     uplinkPrefix,
                     session,
-                    1,
+                    PrivateVoicePacketCodec.UplinkPacket,
                     keepalive.Buffer);
             try
             {
@@ -162,7 +162,7 @@ internal static class PrivateVoiceUdpSessionContractSelfTest
                 key,
                 downlinkPrefix,
                 session,
-                2,
+                PrivateVoicePacketCodec.DownlinkPacket,
                 1UL,
                 downlinkAudio);
             try
@@ -170,7 +170,7 @@ internal static class PrivateVoiceUdpSessionContractSelfTest
                 if (await server.SendAsync(
                         downlinkPacket,
                         downlinkPacket.Length,
-                        receivedUplink.RemoteEndPoint) != 600)
+                        receivedUplink.RemoteEndPoint) != PrivateVoicePacketCodec.PacketBytes)
                 {
                     throw new InvalidOperationException(
                         "UDP test downlink length differed.");

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 internal static class Program
 {
-    private const string Version = "0.20.0-beta.5";
+    private const string Version = ReleaseIdentity.ProductVersion;
 
     /// <summary>
     /// The single-threaded apartment is required by Windows Forms and the clipboard and dialog
@@ -135,11 +135,11 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         ClientSettings settings = new()
         {
-            SchemaVersion = 9,
+            SchemaVersion = SettingsStore.CurrentSchemaVersion,
             AppearanceMode = "dark",
             PlaybackVolumePercent = 100,
-            PushToTalkReleaseTailMilliseconds = 1000,
-            OpenMicrophoneThresholdDbfs = -42
+            PushToTalkReleaseTailMilliseconds = PttReleaseTailGate.DefaultMilliseconds,
+            OpenMicrophoneThresholdDbfs = OpenMicrophoneGate.DefaultThresholdDbfs
         };
         using VoiceControlForm form = new(
             () => settings,
@@ -241,14 +241,14 @@ internal static class Program
         if (devices.Count == 0) throw new InvalidOperationException("No active capture devices were found.");
         ClientSettings settings = new()
         {
-            SchemaVersion = 9,
+            SchemaVersion = SettingsStore.CurrentSchemaVersion,
             AppearanceMode = "dark",
-            OpenMicrophoneThresholdDbfs = -42,
+            OpenMicrophoneThresholdDbfs = OpenMicrophoneGate.DefaultThresholdDbfs,
             PreferredMicrophone = devices[0],
             PreferredPlaybackDevice = playbackDevices.FirstOrDefault()?.Name ?? string.Empty,
             PushToTalkEnabled = false
         };
-        if (settings.SchemaVersion != 9 ||
+        if (settings.SchemaVersion != SettingsStore.CurrentSchemaVersion ||
             string.IsNullOrWhiteSpace(settings.PreferredMicrophone))
         {
             throw new InvalidOperationException("Alpha settings were invalid.");
@@ -260,7 +260,7 @@ internal static class Program
             SchemaVersion = 8
         };
         SettingsStore.Migrate(migrated);
-        if (migrated.SchemaVersion != 9 ||
+        if (migrated.SchemaVersion != SettingsStore.CurrentSchemaVersion ||
             migrated.MinimizeToSystemTray)
         {
             throw new InvalidOperationException("Beta.5 settings migration was invalid.");

@@ -267,9 +267,9 @@ internal static class PttReleaseTailSelfTest
 		// A schema-5 object must reach schema 9, with its 0 ms tail replaced by the 1000 ms
 		// default.
 		SettingsStore.Migrate(legacy);
-		Require(legacy.SchemaVersion == 9);
-		Require(legacy.PushToTalkReleaseTailMilliseconds == 1000);
-		Require(legacy.OpenMicrophoneThresholdDbfs == -42);
+		Require(legacy.SchemaVersion == SettingsStore.CurrentSchemaVersion);
+		Require(legacy.PushToTalkReleaseTailMilliseconds == PttReleaseTailGate.DefaultMilliseconds);
+		Require(legacy.OpenMicrophoneThresholdDbfs == OpenMicrophoneGate.DefaultThresholdDbfs);
 	}
 
 	private static void TestZeroTail()
@@ -284,7 +284,7 @@ internal static class PttReleaseTailSelfTest
 
 	private static void TestDefaultTailAndOverlay()
 	{
-		var gate = new PttReleaseTailGate(1000);
+		var gate = new PttReleaseTailGate(PttReleaseTailGate.DefaultMilliseconds);
 		gate.Update(true, true, true, 0);
 		var released = gate.Update(true, false, true, FrameTicks);
 		Require(released.ReleaseTailActive);
@@ -307,7 +307,7 @@ internal static class PttReleaseTailSelfTest
 
 	private static void TestMaximumTail()
 	{
-		var gate = new PttReleaseTailGate(1500);
+		var gate = new PttReleaseTailGate(PttReleaseTailGate.MaximumMilliseconds);
 		gate.Update(true, true, true, 0);
 		gate.Update(true, false, true, FrameTicks);
 		// This is 1500 ms, still before the 1520 ms deadline set by the release at 20 ms, so the

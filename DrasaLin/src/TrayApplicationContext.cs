@@ -235,7 +235,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             ShowControlWindow();
         }
-        ClientLog.Write("client_started", "version=0.20.0-beta.5");
+        ClientLog.Write("client_started", "version=" + ReleaseIdentity.ProductVersion);
     }
 
     private async Task UpdateUiAsync()
@@ -320,7 +320,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         if (updateSnapshot.Availability == VoiceUpdateAvailability.UpToDate)
         {
             MessageBox.Show(
-                "No updates are currently available.\n\nInstalled version: v0.20.0-beta.5",
+                "No updates are currently available.\n\nInstalled version: v" + ReleaseIdentity.ProductVersion,
                 "The DrasaLin",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
@@ -546,7 +546,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         // during the teardown below.
         uiTimer.Stop();
         transmitTimer.Stop();
-        ClientLog.Write("client_stopped", "version=0.20.0-beta.5");
+        ClientLog.Write("client_stopped", "version=" + ReleaseIdentity.ProductVersion);
         controlWindow.CloseForExit();
         transmitOverlay.SetTransmitting(false);
         transmitOverlay.Dispose();

@@ -260,7 +260,7 @@ internal static class TrayVoiceTransport
                     session.MediaKey,
                     session.UplinkNoncePrefix,
                     session.SessionHandle,
-                    1,
+                    PrivateVoicePacketCodec.UplinkPacket,
                     checked((ulong)index + 1),
                     encoded);
 

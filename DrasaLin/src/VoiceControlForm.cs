@@ -30,7 +30,7 @@ internal sealed class VoiceControlForm : Form
     private readonly HudComboBox playbackBox = new();
     private readonly HudSlider volumeSlider = new() { Minimum = 0, Maximum = 100 };
     private readonly HudSlider releaseTailSlider = new() { Minimum = PttReleaseTailGate.MinimumMilliseconds, Maximum = PttReleaseTailGate.MaximumMilliseconds, SmallChange = 20, LargeChange = 100 };
-    private readonly HudSlider thresholdSlider = new() { Minimum = -60, Maximum = -20 };
+    private readonly HudSlider thresholdSlider = new() { Minimum = OpenMicrophoneGate.MinimumThresholdDbfs, Maximum = OpenMicrophoneGate.MaximumThresholdDbfs };
     private readonly HudToggle muteToggle = new() { AccessibleName = "Mute microphone" };
     private readonly HudToggle deafenToggle = new() { AccessibleName = "Deafen playback" };
     private readonly HudToggle pushToTalkToggle = new() { AccessibleName = "Push to talk" };

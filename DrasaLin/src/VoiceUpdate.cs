@@ -56,7 +56,7 @@ internal sealed record VoiceUpdateManifest(
             throw new InvalidDataException("Voice update manifest fields were invalid.");
 
         var schema = root.GetProperty("schema_version").GetInt32();
-        if (schema != 2 || !IsSupportedChannel(root.GetProperty("channel").GetString()))
+        if (schema != ReleaseIdentity.UpdateManifestVersion || !IsSupportedChannel(root.GetProperty("channel").GetString()))
             throw new InvalidDataException("Voice update manifest identity was invalid.");
 
         var latestText = RequiredString(root, "latest_version", 64);
@@ -153,7 +153,7 @@ internal sealed class VoiceUpdateChecker : IDisposable
         };
         http.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue(
             "DrasaLin",
-            "0.20.0-beta.5"));
+            ReleaseIdentity.ProductVersion));
     }
 
     public async Task<VoiceUpdateSnapshot> CheckAsync(CancellationToken cancellationToken)
@@ -200,7 +200,7 @@ internal sealed class VoiceUpdateChecker : IDisposable
 
     internal static VoiceUpdateSnapshot Evaluate(VoiceUpdateManifest manifest)
     {
-        var current = VoiceProductVersion.Parse("0.20.0-beta.5");
+        var current = VoiceProductVersion.Parse(ReleaseIdentity.ProductVersion);
         var latest = VoiceProductVersion.Parse(manifest.LatestVersion);
         var minimum = VoiceProductVersion.Parse(manifest.MinimumVersion);
         // Being equal to or ahead of the latest version counts as up to date, even if the manifest
@@ -260,7 +260,7 @@ internal sealed class VoiceUpdateDownloader : IDisposable
         };
         http.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue(
             "DrasaLin",
-            "0.20.0-beta.5"));
+            ReleaseIdentity.ProductVersion));
     }
 
     public async Task<string> DownloadAndVerifyAsync(
@@ -454,7 +454,7 @@ internal static class VoiceUpdateSelfTest
     /// </summary>
     public static int Run()
     {
-        var version = VoiceProductVersion.Parse("0.20.0-beta.5");
+        var version = VoiceProductVersion.Parse(ReleaseIdentity.ProductVersion);
         var next = version.NextForSelfTest();
         var nextVersion = next.ToString();
         var channel = version.Stage switch
@@ -491,13 +491,13 @@ internal static class VoiceUpdateSelfTest
             && snapshot.InstallerFilename is { } installerFilename
             && snapshot.InstallerUri.AbsolutePath.EndsWith(installerFilename, StringComparison.Ordinal));
         // The script is only built and inspected as text here. Nothing is run.
-        var elevatedUpdaterScript = VoiceUpdateLauncher.BuildPowerShellCommand(@"C:\Temp\DrasaLin Update.exe", new string('A', 64), 1234);
-        Require(elevatedUpdaterScript.Contains("Get-FileHash", StringComparison.Ordinal)
-            && elevatedUpdaterScript.Contains("WaitForExit(10000)", StringComparison.Ordinal)
-            && elevatedUpdaterScript.Contains("Start-Process", StringComparison.Ordinal)
-            && elevatedUpdaterScript.Contains("-ArgumentList '/quiet'", StringComparison.Ordinal)
-            && elevatedUpdaterScript.Contains("-PassThru -Wait", StringComparison.Ordinal)
-            && elevatedUpdaterScript.Contains("ExitCode", StringComparison.Ordinal));
+        var updaterScript = VoiceUpdateLauncher.BuildPowerShellCommand(@"C:\Temp\DrasaLin Update.exe", new string('A', 64), 1234);
+        Require(updaterScript.Contains("Get-FileHash", StringComparison.Ordinal)
+            && updaterScript.Contains("WaitForExit(10000)", StringComparison.Ordinal)
+            && updaterScript.Contains("Start-Process", StringComparison.Ordinal)
+            && updaterScript.Contains("-ArgumentList '/quiet'", StringComparison.Ordinal)
+            && updaterScript.Contains("-PassThru -Wait", StringComparison.Ordinal)
+            && updaterScript.Contains("ExitCode", StringComparison.Ordinal));
         // A unique folder under the temp directory keeps concurrent runs apart, and the finally
         // block removes it.
         var updateRoot = Path.Combine(Path.GetTempPath(), "DrasaLinUpdateFinalize-" + Guid.NewGuid().ToString("N"));

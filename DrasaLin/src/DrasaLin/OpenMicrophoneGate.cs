@@ -163,7 +163,7 @@ internal static class OpenMicrophoneGateSelfTest
 
     private static void TestHysteresisAndReleaseHold()
     {
-        var gate=new OpenMicrophoneGate(-42);
+        var gate=new OpenMicrophoneGate(OpenMicrophoneGate.DefaultThresholdDbfs);
         gate.Update(true,true,-40,0);gate.Update(true,true,-40,FrameTicks);
         // -45 lies between the -42 open and -46 release levels, so the gate stays open without a
         // hold.
@@ -177,7 +177,7 @@ internal static class OpenMicrophoneGateSelfTest
 
     private static void TestImmediateCancellation()
     {
-        var gate=new OpenMicrophoneGate(-42);
+        var gate=new OpenMicrophoneGate(OpenMicrophoneGate.DefaultThresholdDbfs);
         gate.Update(true,true,-35,0);gate.Update(true,true,-35,FrameTicks);
         gate.Cancel(TransmitCancellationReason.GameFocusLost);
         Require(!gate.Snapshot().EffectiveTransmitGate);

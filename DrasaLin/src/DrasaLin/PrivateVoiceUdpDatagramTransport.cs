@@ -28,8 +28,8 @@ internal sealed record PrivateVoiceUdpDatagramResult(ulong Sequence, byte[] Enco
 /// </summary>
 internal sealed class PrivateVoiceUdpDatagramTransport : IAsyncDisposable
 {
-    private const byte UplinkPacketType = 1;
-    private const byte DownlinkPacketType = 2;
+    private const byte UplinkPacketType = PrivateVoicePacketCodec.UplinkPacket;
+    private const byte DownlinkPacketType = PrivateVoicePacketCodec.DownlinkPacket;
     private readonly byte[] mediaKey;
     private readonly byte[] uplinkNoncePrefix;
     private readonly byte[] downlinkNoncePrefix;

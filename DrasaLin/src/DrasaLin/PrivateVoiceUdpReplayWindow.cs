@@ -61,7 +61,7 @@ internal static class PrivateVoiceUdpSelfTest
             // not yet seen.
             ulong[] sendOrder = [1, 3, 2];
             foreach (ulong sequence in sendOrder)
-                packets[sequence] = PrivateVoicePacketCodec.Seal(key, noncePrefix, sessionHandle, 1, sequence, encodedAudio);
+                packets[sequence] = PrivateVoicePacketCodec.Seal(key, noncePrefix, sessionHandle, PrivateVoicePacketCodec.UplinkPacket, sequence, encodedAudio);
             using UdpClient receiver = new(AddressFamily.InterNetwork);
             receiver.Client.Bind(new IPEndPoint(IPAddress.Loopback, 0));
             IPEndPoint receiverEndpoint = (IPEndPoint)(receiver.Client.LocalEndPoint ?? throw new InvalidOperationException("UDP receiver endpoint was absent."));
@@ -69,7 +69,7 @@ internal static class PrivateVoiceUdpSelfTest
             sender.Client.Bind(new IPEndPoint(IPAddress.Loopback, 0));
             sender.Connect(receiverEndpoint);
             foreach (ulong sequence in sendOrder)
-                if (await sender.SendAsync(packets[sequence], packets[sequence].Length) != 600) throw new InvalidOperationException("UDP datagram send length differed.");
+                if (await sender.SendAsync(packets[sequence], packets[sequence].Length) != PrivateVoicePacketCodec.PacketBytes) throw new InvalidOperationException("UDP datagram send length differed.");
             using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(5));
             PrivateVoiceUdpReplayWindow replayWindow = new();
             HashSet<ulong> receivedSequences = [];
@@ -77,8 +77,8 @@ internal static class PrivateVoiceUdpSelfTest
             {
                 // One five-second timeout covers all three receives together, not each one.
                 UdpReceiveResult result = await receiver.ReceiveAsync().WaitAsync(timeout.Token);
-                if (result.Buffer.Length != 600) throw new InvalidOperationException("UDP datagram boundary was not preserved.");
-                (ulong sequence, byte[] encoded) = PrivateVoicePacketCodec.Open(key, noncePrefix, sessionHandle, 1, result.Buffer);
+                if (result.Buffer.Length != PrivateVoicePacketCodec.PacketBytes) throw new InvalidOperationException("UDP datagram boundary was not preserved.");
+                (ulong sequence, byte[] encoded) = PrivateVoicePacketCodec.Open(key, noncePrefix, sessionHandle, PrivateVoicePacketCodec.UplinkPacket, result.Buffer);
                 try
                 {
                     // Open authenticates before the replay check, so a forged packet cannot mark a
@@ -102,7 +102,7 @@ internal static class PrivateVoiceUdpSelfTest
             bool tamperRejected = false;
             try
             {
-                byte[] rejected = PrivateVoicePacketCodec.Open(key, noncePrefix, sessionHandle, 1, tampered).Item2;
+                byte[] rejected = PrivateVoicePacketCodec.Open(key, noncePrefix, sessionHandle, PrivateVoicePacketCodec.UplinkPacket, tampered).Item2;
                 CryptographicOperations.ZeroMemory(rejected);
             }
             catch (CryptographicException) { tamperRejected = true; }

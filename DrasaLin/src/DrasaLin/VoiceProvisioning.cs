@@ -26,7 +26,7 @@ sealed class VoiceApiClient : IDisposable
     {
         var handler = new HttpClientHandler { UseCookies = false, AutomaticDecompression = DecompressionMethods.All };
         http = new HttpClient(handler) { BaseAddress = VoiceProductConfiguration.VoiceApiBase, Timeout = TimeSpan.FromSeconds(15) };
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("DrasaLin/0.17.0");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("DrasaLin/" + VoiceProductConfiguration.ClientVersion);
     }
     public bool HasValidCredential()
     {
@@ -43,7 +43,7 @@ sealed class VoiceApiClient : IDisposable
         EnrollmentStartResponse? start;
         try
         {
-            using var response = await http.PostAsJsonAsync("enrollment/start", new EnrollmentStartRequest(VoiceBase64Url.Encode(publicSpki), "0.17.0"), JsonConfiguration.Options, cancellationToken);
+            using var response = await http.PostAsJsonAsync("enrollment/start", new EnrollmentStartRequest(VoiceBase64Url.Encode(publicSpki), VoiceProductConfiguration.ClientVersion), JsonConfiguration.Options, cancellationToken);
             response.EnsureSuccessStatusCode();
             start = await response.Content.ReadFromJsonAsync<EnrollmentStartResponse>(JsonConfiguration.Options, cancellationToken);
         }
@@ -95,7 +95,7 @@ sealed class VoiceApiClient : IDisposable
         using var identity = DeviceIdentity.OpenOrCreate();
         try
         {
-            var body = JsonSerializer.SerializeToUtf8Bytes(new SessionRequest("0.17.0"), JsonConfiguration.Options);
+            var body = JsonSerializer.SerializeToUtf8Bytes(new SessionRequest(VoiceProductConfiguration.ClientVersion), JsonConfiguration.Options);
             // Milliseconds here, while the stored expiry uses seconds.
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
             var nonce = RandomNumberGenerator.GetBytes(16); var nonceValue = VoiceBase64Url.Encode(nonce);

@@ -29,14 +29,14 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
     /// The release tail starts at 1000 ms, and the constructor replaces it with the configured
     /// value.
     /// </summary>
-    private readonly PttReleaseTailGate releaseTail = new(1000);
+    private readonly PttReleaseTailGate releaseTail = new(PttReleaseTailGate.DefaultMilliseconds);
     private volatile int pushToTalkReleaseTailMilliseconds;
     private readonly GameFocusTransmitGate gameFocusGate = new();
     /// <summary>
     /// The open-mic threshold starts at -42 dBFS, and the constructor replaces it with the
     /// configured value.
     /// </summary>
-    private readonly OpenMicrophoneGate openMicrophoneGate = new(-42);
+    private readonly OpenMicrophoneGate openMicrophoneGate = new(OpenMicrophoneGate.DefaultThresholdDbfs);
     private volatile int openMicrophoneThresholdDbfs;
     private readonly object uiDiagnosticsSync = new();
     private VoiceUiDiagnostics uiDiagnostics = VoiceUiDiagnostics.Empty;
@@ -503,7 +503,7 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
         // Server mute is applied before any audio device opens, so a muted user never sends a
         // frame.
         ApplyServerMuteState(session.Parameters.VoiceMute);
-        if (session.Parameters.MediaTransport != "udp-datagram-v1")
+        if (session.Parameters.MediaTransport != ReleaseIdentity.MediaTransportVersion)
             throw new InvalidOperationException("Server did not advertise the supported UDP media transport.");
         await using var transport = session.CreateDatagramTransport(input.Host);
         // Checked before the transport and devices are used. An empty selection ends the session
