@@ -24,7 +24,7 @@ internal static class PrivateVoiceAudioPlayback
         while (frames < expectedFrames)
         {
             byte[] record = await ReadExactAsync(session.Stream, PrivateVoicePacketCodec.PacketBytes, cancellationToken);
-            (ulong sequence, byte[] packet) =
+            (ulong sequence, byte[] encoded) =
                 PrivateVoicePacketCodec.Open(session.MediaKey,
                                              session.DownlinkNoncePrefix,
                                              session.SessionHandle, PrivateVoicePacketCodec.DownlinkPacket, record);
@@ -41,7 +41,7 @@ internal static class PrivateVoiceAudioPlayback
                 firstSequence = sequence;
             }
             lastSequence = sequence;
-            short[] decoded = codec.Decode(packet);
+            short[] decoded = codec.Decode(encoded);
             double rms = CalculateRms(decoded);
             maximumRms = Math.Max(maximumRms, rms);
             totalRms += rms;
@@ -55,7 +55,7 @@ internal static class PrivateVoiceAudioPlayback
             // Every per-frame buffer is cleared once it has been queued, and AddSamples has
             // already copied the converted bytes.
             Array.Clear(decoded, 0, decoded.Length);
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(packet);
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(encoded);
             System.Security.Cryptography.CryptographicOperations.ZeroMemory(record);
             System.Security.Cryptography.CryptographicOperations.ZeroMemory(converted);
         }

@@ -13,8 +13,8 @@ internal static class PrivateVoiceLiveMediaSelfTest
         // These start empty so the finally block can run even when bootstrap or frame creation
         // throws first.
         var sessions = Array.Empty<PrivateVoiceSession>();
-        var toneCapture = Array.Empty<short[]>();
-        var silenceCapture = Array.Empty<short[]>();
+        var toneFrames = Array.Empty<short[]>();
+        var silenceFrames = Array.Empty<short[]>();
 
         try
         {
@@ -41,8 +41,8 @@ internal static class PrivateVoiceLiveMediaSelfTest
                 PrivateVoiceSession.BootstrapAsync(host, port, envelopes[1]));
             Console.WriteLine("two_live_sessions_bootstrapped=PASS");
 
-            toneCapture = PrivateVoiceLiveMedia.CreateToneFrames(FrameCount);
-            silenceCapture = PrivateVoiceLiveMedia.CreateSilenceFrames(FrameCount);
+            toneFrames = PrivateVoiceLiveMedia.CreateToneFrames(FrameCount);
+            silenceFrames = PrivateVoiceLiveMedia.CreateSilenceFrames(FrameCount);
             var toneEncoder = new PrivateVoiceOpusCodec(1);
             var silenceEncoder = new PrivateVoiceOpusCodec(1);
             var control = new PrivateVoiceOpusCodec(1);
@@ -60,9 +60,9 @@ internal static class PrivateVoiceLiveMediaSelfTest
             await Task.Delay(100, deadline.Token);
 
             var firstSend = PrivateVoiceLiveMedia.SendAsync(
-                sessions[0], toneEncoder, toneCapture, deadline.Token);
+                sessions[0], toneEncoder, toneFrames, deadline.Token);
             var secondSend = PrivateVoiceLiveMedia.SendAsync(
-                sessions[1], silenceEncoder, silenceCapture, deadline.Token);
+                sessions[1], silenceEncoder, silenceFrames, deadline.Token);
             var sendResults = await Task.WhenAll(firstSend, secondSend);
             // Sends are awaited before receives. Each receiver counts FrameCount frames, so it
             // finishes only after the server has relayed the whole stream.
@@ -164,11 +164,11 @@ internal static class PrivateVoiceLiveMediaSelfTest
             {
                 await session.DisposeAsync();
             }
-            foreach (var frame in toneCapture)
+            foreach (var frame in toneFrames)
             {
                 Array.Clear(frame, 0, frame.Length);
             }
-            foreach (var frame in silenceCapture)
+            foreach (var frame in silenceFrames)
             {
                 Array.Clear(frame, 0, frame.Length);
             }

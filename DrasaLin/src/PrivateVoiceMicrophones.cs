@@ -14,15 +14,15 @@ internal static class PrivateVoiceMicrophones
         }
 
         using var enumerator = new MMDeviceEnumerator();
-        var matches = enumerator.EnumerateAudioEndPoints(
+        var endpoints = enumerator.EnumerateAudioEndPoints(
             DataFlow.Capture,
             DeviceState.Active);
         var friendlyNames = new List<string>();
-        for (var index = 0; index < matches.Count; index++)
+        for (var index = 0; index < endpoints.Count; index++)
         {
             // Each endpoint is disposed after its name has been read. Only the copied string is
             // kept.
-            using var device = matches[index];
+            using var device = endpoints[index];
             if (string.Equals(
                 device.FriendlyName,
                 preferredMicrophone,

@@ -93,7 +93,7 @@ internal static class PrivateVoiceRealAudioSelfTest
                     TimeSpan.FromSeconds(18));
                 // Session 0 sends the microphone and receives the control; session 1 sends silence
                 // and receives the microphone, so each side hears only the other.
-                Task<PrivateVoiceReceiveResult> micReceive =
+                Task<PrivateVoiceReceiveResult> controlReceive =
                     PrivateVoiceLiveMedia.ReceiveAsync(
                         sessions[0], receiveCodec, frames.Length,
                         deadline.Token);
@@ -113,7 +113,7 @@ internal static class PrivateVoiceRealAudioSelfTest
                         deadline.Token);
                 PrivateVoiceSendResult[] sends =
                     await Task.WhenAll(micSend, silenceSend);
-                PrivateVoiceReceiveResult controlAudio = await micReceive;
+                PrivateVoiceReceiveResult controlAudio = await controlReceive;
                 PrivateVoicePlaybackResult audibleReturn = await queue;
                 if (sends[0].Frames != frames.Length ||
                     sends[1].Frames != frames.Length ||

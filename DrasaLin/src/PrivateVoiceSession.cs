@@ -263,16 +263,16 @@ internal sealed class PrivateVoiceSession : IAsyncDisposable
     private static byte[] DecodeBase64Url(string value)
     {
         var padded = value.Replace('-', '+').Replace('_', '/');
-        var missing = padded.Length % 4;
-        if (missing == 2)
+        var remainder = padded.Length % 4;
+        if (remainder == 2)
         {
             padded += "==";
         }
-        else if (missing == 3)
+        else if (remainder == 3)
         {
             padded += "=";
         }
-        else if (missing is 1)
+        else if (remainder is 1)
         {
             throw new FormatException("Base64url value was invalid.");
         }

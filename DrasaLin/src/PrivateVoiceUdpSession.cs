@@ -414,9 +414,9 @@ internal sealed class PrivateVoiceUdpSession : IAsyncDisposable
         {
             throw new InvalidOperationException("UDP control request length was invalid.");
         }
-        byte[] length = new byte[4];
-        BinaryPrimitives.WriteUInt32BigEndian(length, checked((uint)payload.Length));
-        await stream.WriteAsync(length, cancellationToken);
+        byte[] lengthPrefix = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(lengthPrefix, checked((uint)payload.Length));
+        await stream.WriteAsync(lengthPrefix, cancellationToken);
         await stream.WriteAsync(payload, cancellationToken);
         await stream.FlushAsync(cancellationToken);
     }

@@ -21,7 +21,7 @@ internal sealed class LiveMicrophoneCapture : IAsyncDisposable
     private readonly TaskCompletionSource<Exception?> stopped = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private int partialCount;
     private bool started;
-    private bool stoppedRequested;
+    private bool stopRequested;
 
     public LiveMicrophoneCapture(string preferredMicrophone)
     {
@@ -100,9 +100,9 @@ internal sealed class LiveMicrophoneCapture : IAsyncDisposable
 
     public async Task StopAsync()
     {
-        if (!started || stoppedRequested)
+        if (!started || stopRequested)
             return;
-        stoppedRequested = true;
+        stopRequested = true;
         capture.StopRecording();
         // If the stop event has not arrived within 5 seconds, this throws a TimeoutException.
         var result = await stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));

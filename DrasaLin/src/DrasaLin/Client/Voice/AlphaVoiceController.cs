@@ -537,31 +537,31 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
         playback.Play();
         ClientLog.Write("session_connected", $"transport=tls13+udp port={session.Parameters.PublicMediaPort}");
         SetStatus(serverMuted ? ServerMuteStatus() : muted ? "Connected — muted" : "Connected");
-        using var sessionCancellation = CancellationTokenSource.CreateLinkedTokenSource(
+        using var loopCancellation = CancellationTokenSource.CreateLinkedTokenSource(
             cancellationToken);
         var sendTask = SendLoopAsync(
             transport,
             microphone,
             session.Parameters.IdleMediaSuppressionEnabled,
             session.Parameters.IdleKeepaliveIntervalMilliseconds,
-            sessionCancellation.Token);
+            loopCancellation.Token);
         var receiveTask = ReceiveLoopAsync(
             transport,
             playbackBuffer,
-            sessionCancellation.Token);
+            loopCancellation.Token);
         var controlTask = session.MonitorControlAsync(
             ApplyServerMuteState,
-            sessionCancellation.Token);
+            loopCancellation.Token);
         // The first loop to finish, whether it ended or failed, ends the whole session. The other
         // two are then cancelled.
         var completed = await Task.WhenAny(sendTask, receiveTask, controlTask).ConfigureAwait(false);
         Task? expectedCompletion = completed;
-        sessionCancellation.Cancel();
+        loopCancellation.Cancel();
         try
         {
             await Task.WhenAll(sendTask, receiveTask, controlTask).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (sessionCancellation.IsCancellationRequested)
+        catch (OperationCanceledException) when (loopCancellation.IsCancellationRequested)
         {
         }
         // The exception of the loop that finished first is raised only when the caller did not
