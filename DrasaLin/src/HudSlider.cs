@@ -156,8 +156,7 @@ internal sealed class HudSlider : System.Windows.Forms.Control
         base.OnPaint(eventArgs);
         eventArgs.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         const int thumbDiameter = 14;
-        const int rail = thumbDiameter / 2;
-        int left = rail;
+        int left = thumbDiameter / 2;
         // The rail runs from half a thumb in, so the thumb never clips. With Width 100 it spans 7
         // to 92, 85 px wide.
         int right = Math.Max(left + 1, Width - thumbDiameter / 2 - 1);
@@ -199,8 +198,7 @@ internal sealed class HudSlider : System.Windows.Forms.Control
     private void SetValueFromPoint(int x)
     {
         const int thumbDiameter = 14;
-        const int rail = thumbDiameter / 2;
-        const int left = rail;
+        const int left = thumbDiameter / 2;
         int right = Math.Max(left + 1, Width - thumbDiameter / 2 - 1);
         // Must match the rail geometry in OnPaint. With Width 100 and range 0 to 100, x=50 gives
         // 43/85 and a value of 51.

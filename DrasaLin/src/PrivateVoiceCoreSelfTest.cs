@@ -138,7 +138,7 @@ internal static class PrivateVoiceCoreSelfTest
         var samples = new short[FrameSamples];
         for (var index = 0; index < samples.Length; index++)
         {
-            var phase = 2764.601535159018 * index / (double)SampleRate;
+            var phase = 2764.601535159018 * index / SampleRate;
             samples[index] = checked((short)Math.Round(Math.Sin(phase) * 9000));
         }
         return samples;

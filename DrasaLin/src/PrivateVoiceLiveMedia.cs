@@ -41,8 +41,8 @@ internal static class PrivateVoiceLiveMedia
             // Direction 1 marks uplink packets, and the receiver opens with 2. Sequence numbers
             // start at 1 (index + 1), which is what the peer's contiguity check expects.
             var packet = PrivateVoicePacketCodec.Seal(
-                session.MediaKey!,
-                session.UplinkNoncePrefix!,
+                session.MediaKey,
+                session.UplinkNoncePrefix,
                 session.SessionHandle,
                 PrivateVoicePacketCodec.UplinkPacket,
                 checked((ulong)index + 1),
@@ -92,8 +92,8 @@ internal static class PrivateVoiceLiveMedia
                 PrivateVoicePacketCodec.PacketBytes,
                 cancellationToken);
             var (sequence, encoded) = PrivateVoicePacketCodec.Open(
-                session.MediaKey!,
-                session.DownlinkNoncePrefix!,
+                session.MediaKey,
+                session.DownlinkNoncePrefix,
                 session.SessionHandle,
                 PrivateVoicePacketCodec.DownlinkPacket,
                 packet);

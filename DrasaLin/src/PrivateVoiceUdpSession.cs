@@ -212,8 +212,7 @@ internal sealed class PrivateVoiceUdpSession : IAsyncDisposable
                 throw new InvalidOperationException(
                     "Unexpected voice control message was received.");
             }
-            ServerVoiceMuteState state = ValidateVoiceMuteState(root);
-            stateChanged(state);
+            stateChanged(ValidateVoiceMuteState(root));
         }
     }
 
@@ -333,7 +332,7 @@ internal sealed class PrivateVoiceUdpSession : IAsyncDisposable
         {
             throw new InvalidOperationException("Server UDP media parameters were invalid.");
         }
-        PrivateVoiceUdpSessionParameters parameters = new(
+        return new PrivateVoiceUdpSessionParameters(
             transport,
             mediaTransport,
             mediaHost,
@@ -348,7 +347,6 @@ internal sealed class PrivateVoiceUdpSession : IAsyncDisposable
             voiceMute,
             idleMediaSuppressionEnabled,
             idleKeepaliveIntervalMilliseconds);
-        return parameters;
     }
 
     /// <summary>

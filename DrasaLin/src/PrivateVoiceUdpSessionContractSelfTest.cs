@@ -26,9 +26,8 @@ internal static class PrivateVoiceUdpSessionContractSelfTest
             .ToArray();
         try
         {
-            string ticketJson = "{\"signature\":\"test\"}";
             using JsonDocument ticketDocument =
-                JsonDocument.Parse(ticketJson);
+                JsonDocument.Parse("{\"signature\":\"test\"}");
             byte[] request = PrivateVoiceUdpSession
                 .BuildBootstrapRequestForSelfTest(ticketDocument.RootElement);
             try

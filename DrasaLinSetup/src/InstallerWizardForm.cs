@@ -470,8 +470,7 @@ internal sealed class InstallerWizardForm : Form
                 LaunchAfterInstall: launchAfterInstall.Checked);
             // The install runs off the UI thread so the window keeps painting and the progress
             // callback can be marshalled back.
-            Program.InstallResult result = await Task.Run(() => Program.PerformInstall(null, options, progress));
-            installResult = result;
+            installResult = await Task.Run(() => Program.PerformInstall(null, options, progress));
             completed = true;
             ExitCode = 0;
             // The launch choice from the options page carries over as the default on the result

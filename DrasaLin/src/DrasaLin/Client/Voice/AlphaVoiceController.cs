@@ -555,7 +555,6 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
         // The first loop to finish, whether it ended or failed, ends the whole session. The other
         // two are then cancelled.
         var completed = await Task.WhenAny(sendTask, receiveTask, controlTask).ConfigureAwait(false);
-        Task? expectedCompletion = completed;
         loopCancellation.Cancel();
         try
         {
@@ -567,9 +566,9 @@ internal sealed class AlphaVoiceController : IAsyncDisposable
         // The exception of the loop that finished first is raised only when the caller did not
         // cancel. A user disconnect therefore ends quietly, but a transport or control failure
         // still surfaces.
-        if (!cancellationToken.IsCancellationRequested && expectedCompletion.IsCompleted)
+        if (!cancellationToken.IsCancellationRequested && completed.IsCompleted)
         {
-            await expectedCompletion.ConfigureAwait(false);
+            await completed.ConfigureAwait(false);
         }
 
         await microphone.StopAsync().ConfigureAwait(false);
